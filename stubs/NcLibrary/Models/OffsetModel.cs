@@ -1,0 +1,13 @@
+// Stand-in for the numerical control's vendor library (a device): plain in-memory code written from its callers.
+
+namespace CMS_CORE_Library.Models
+{
+    public class OffsetModel
+    {
+        public short Id { get; set; }
+        public double Length { get; set; }
+        public double Radius { get; set; }
+        public double LengthWear { get; set; }
+        public double RadiusWear { get; set; }
+    }
+}
