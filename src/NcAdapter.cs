@@ -524,7 +524,8 @@ namespace Step.NC
                                 // which yields infinity or NaN, not an exception.
                                 completionPercentage = (((TimeSpan)(DateTime.Now - currMaintenance.CreationDate)).TotalMinutes * 100) / ((TimeSpan)(currMaintenance.Deadline - currMaintenance.CreationDate)).TotalMinutes;
                                 timeOfCompletion = currMaintenance.Deadline - DateTime.Now;
-                                counter = default(CounterModel);
+                                counter = new CounterModel();
+                                plcCounter = 0;
                             }
                             break;
 
@@ -538,13 +539,12 @@ namespace Step.NC
                             // against a 2,880 min interval gives 50%.
                             completionPercentage = MinutesPassedSinceLastMaintenance * 100 / SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value);
                             timeOfCompletion = TimeSpan.FromMinutes(-1 * (MinutesPassedSinceLastMaintenance - SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value)));
-                            counter = default(CounterModel);
+                            counter = new CounterModel();
+                            plcCounter = 0;
                             break;
                     }
 
-                    // hasLeftPermission is not reset here. With a non-null UserId and a negative
-                    // role comparison, it keeps the value from the previous task.
-                    hasRightPermission = false;
+                    hasRightPermission = hasLeftPermission = false;
                     using (var machinesUsersController = new MachinesUsersController())
                     {
                         if (currMaintenance.UserId != null)
@@ -681,10 +681,7 @@ namespace Step.NC
                             {
                                 if (currMaintenance.LastExpirationDate == null)
                                 {
-                                    // Subtracts Interval.Value in its own unit, not converted to
-                                    // minutes. The result only equals "now minus overrun" when the
-                                    // unit is minutes.
-                                    var expirationDate = DateTime.Now.Subtract(TimeSpan.FromMinutes(MinutesPassedSinceLastMaintenance - currMaintenance.Interval.Value));
+                                    var expirationDate = DateTime.Now.Subtract(TimeSpan.FromMinutes(MinutesPassedSinceLastMaintenance - SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value)));
                                     maintenancesController.UpdateLastExpirationDate(currMaintenance.MaintenanceId, expirationDate);
                                     currMaintenance.LastExpirationDate = expirationDate;
                                 }

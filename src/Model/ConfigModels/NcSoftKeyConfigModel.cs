@@ -1,0 +1,7 @@
+namespace Step.Model.ConfigModels
+{
+    public class NcSoftKeyConfigModel
+    {
+        public uint Id { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Step.Model.DTOModels.AlarmModels
+{
+    public class ProcessAlarmModel : GenericAlarmModel
+    {
+        public ushort Process { get; set; }
+    }
+}
