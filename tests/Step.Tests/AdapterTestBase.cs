@@ -1,0 +1,51 @@
+using CMS_CORE_Library;
+using Step.Config;
+using Step.Database.Controllers;
+using Step.Model.ConfigModels;
+using Step.NC;
+using System;
+using System.IO;
+using System.Text.Json;
+using Xunit;
+
+// The settings and the queues are static, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Step.Tests
+{
+    // Each test gets a fresh SQLite file, the shipped settings, empty queues and a connected DEMO control,
+    // joined as the program joins them: through the adapter's own constructor and Connect.
+    public abstract class AdapterTestBase<T> : IDisposable where T : NcAdapter, new()
+    {
+        private static readonly string shippedNcConfig = JsonSerializer.Serialize(ServerConfig.NcConfig);
+        private static readonly string shippedToolManagerConfig = JsonSerializer.Serialize(ServerConfig.ToolManagerConfig);
+
+        protected readonly T adapter;
+        protected readonly string databaseFile = Path.Combine(Path.GetTempPath(), "step-test-" + Guid.NewGuid().ToString("N") + ".db");
+
+        protected AdapterTestBase() : this("DEMO")
+        {
+        }
+
+        protected AdapterTestBase(string vendor)
+        {
+            ServerConfig.NcConfig = JsonSerializer.Deserialize<NcConfigModel>(shippedNcConfig);
+            ServerConfig.ToolManagerConfig = JsonSerializer.Deserialize<ToolManagerConfigModel>(shippedToolManagerConfig);
+            ServerConfig.NcConfig.NcVendor = vendor;
+            ServerConfig.DatabaseConfig.FileName = databaseFile;
+            QueueController.PartProgramQueue.Clear();
+            QueueController.QueueRunningIndexes.Clear();
+            adapter = new T();
+            Assert.False(adapter.Connect().IsError());
+        }
+
+        // The control's memory, which the tests fill as the device would hold it.
+        protected Nc Nc => adapter.numericalControl;
+
+        public void Dispose()
+        {
+            adapter.Disconnect();
+            File.Delete(databaseFile);
+        }
+    }
+}
