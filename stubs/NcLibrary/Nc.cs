@@ -549,7 +549,7 @@ namespace CMS_CORE_Library
             return Ok;
         }
 
-        // Fills Value of each object in place, in order.
+        // Fills Value of each object in place, in order; a Floating value is rounded to the object's Round digits.
         public CmsError PLC_RScadaSiemens(ref List<ScadaObjectModel> objects)
         {
             if (Off(out CmsError err)) return err;
@@ -559,7 +559,7 @@ namespace CMS_CORE_Library
                 if (item.Address == null) return BadArgs;
                 if (!ScadaMemory.TryGetValue(item.Address, out object held)) return NotFound;
                 if (!TryConvert(held, item.MemType, out object read)) return BadArgs;
-                item.Value = read;
+                item.Value = item.MemType == SCADA_MEM_TYPE.Floating ? Math.Round((double)read, item.Round) : read;
             }
             return Ok;
         }
