@@ -871,14 +871,15 @@ namespace CMS_CORE_Library
             return Ok;
         }
 
-        // Uploads the job's main file from the local folder and activates it as a job on the process.
+        // Activates folder + mainFile as a job on the process; its lines are those of the local file when it is there.
         public CmsError FILES_WUploadJobFilesAndActivate(ushort process, string folder, string mainFile)
         {
             if (Off(out CmsError err)) return err;
             if (folder == null || string.IsNullOrEmpty(mainFile)) return BadArgs;
             string localFile = new[] { folder + mainFile, Path.Combine(folder, mainFile) }.FirstOrDefault(File.Exists);
-            if (FindProcess(process) == null || localFile == null) return NotFound;
-            Activate(process, Upload(localFile, UPLOAD_FOLDER + "/job/" + process + "/" + mainFile), PROGRAM_TYPE_ENUM.JOB);
+            if (FindProcess(process) == null) return NotFound;
+            Activate(process, new InfoFile { Name = mainFile, AbsolutePath = folder + mainFile,
+                Content = localFile == null ? new List<string>() : File.ReadAllLines(localFile).ToList() }, PROGRAM_TYPE_ENUM.JOB);
             return Ok;
         }
 
