@@ -346,7 +346,7 @@ namespace CMS_CORE_Library
             ProcessDataModel held = FindProcess(process);
             if (held == null) return NotFound;
             data = Copy(held);
-            data.IsSelected = held.Id == SelectedProcess;
+            data.IsSelected = held.IsSelected || held.Id == SelectedProcess;
             data.IsInAlarm = held.IsInAlarm || (ProcessAlarms.TryGetValue(process, out List<AlarmModel> alarms) && alarms.Count > 0);
             return Ok;
         }
