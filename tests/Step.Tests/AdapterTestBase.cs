@@ -17,9 +17,6 @@ namespace Step.Tests
     // joined as the program joins them: through the adapter's own constructor and Connect.
     public abstract class AdapterTestBase<T> : IDisposable where T : NcAdapter, new()
     {
-        private static readonly string shippedNcConfig = JsonSerializer.Serialize(ServerConfig.NcConfig);
-        private static readonly string shippedToolManagerConfig = JsonSerializer.Serialize(ServerConfig.ToolManagerConfig);
-
         protected readonly T adapter;
         protected readonly string databaseFile = Path.Combine(Path.GetTempPath(), "step-test-" + Guid.NewGuid().ToString("N") + ".db");
 
@@ -29,8 +26,8 @@ namespace Step.Tests
 
         protected AdapterTestBase(string vendor)
         {
-            ServerConfig.NcConfig = JsonSerializer.Deserialize<NcConfigModel>(shippedNcConfig);
-            ServerConfig.ToolManagerConfig = JsonSerializer.Deserialize<ToolManagerConfigModel>(shippedToolManagerConfig);
+            ServerConfig.NcConfig = JsonSerializer.Deserialize<NcConfigModel>(ShippedSettings.NcConfig);
+            ServerConfig.ToolManagerConfig = JsonSerializer.Deserialize<ToolManagerConfigModel>(ShippedSettings.ToolManagerConfig);
             ServerConfig.NcConfig.NcVendor = vendor;
             ServerConfig.DatabaseConfig.FileName = databaseFile;
             QueueController.PartProgramQueue.Clear();
@@ -47,5 +44,13 @@ namespace Step.Tests
             adapter.Disconnect();
             File.Delete(databaseFile);
         }
+    }
+
+    // The settings as shipped, taken once for every test class (a static of the generic class would be
+    // taken again, after other classes' changes, for each adapter type).
+    internal static class ShippedSettings
+    {
+        public static readonly string NcConfig = JsonSerializer.Serialize(ServerConfig.NcConfig);
+        public static readonly string ToolManagerConfig = JsonSerializer.Serialize(ServerConfig.ToolManagerConfig);
     }
 }
