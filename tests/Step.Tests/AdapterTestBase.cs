@@ -1,5 +1,6 @@
 using CMS_CORE_Library;
 using Step.Config;
+using Step.Database;
 using Step.Database.Controllers;
 using Step.Model.ConfigModels;
 using Step.NC;
@@ -34,6 +35,17 @@ namespace Step.Tests
             QueueController.QueueRunningIndexes.Clear();
             adapter = new T();
             Assert.False(adapter.Connect().IsError());
+        }
+
+        // Rows put straight into the database, as the other parts of the server would have stored them.
+        protected static void Save(params object[] rows)
+        {
+            using (var ctx = new StepDbContext())
+            {
+                foreach (object row in rows)
+                    ctx.Set(row.GetType()).Add(row);
+                ctx.SaveChanges();
+            }
         }
 
         // The control's memory, which the tests fill as the device would hold it.

@@ -18,16 +18,6 @@ namespace Step.Tests
 {
     public class NcAdapterPlcTests : AdapterTestBase<NcAdapter>
     {
-        private static void Save(params object[] rows)
-        {
-            using (var ctx = new StepDbContext())
-            {
-                foreach (var row in rows)
-                    ctx.Set(row.GetType()).Add(row);
-                ctx.SaveChanges();
-            }
-        }
-
         private static DbMaintenanceModel Maintenance(int id, Constants.MAINTENANCE_TYPE type, int interval, Constants.MAINTENANCE_UNIT unit, DateTime created, DateTime deadline, int? userId = 1)
             => new DbMaintenanceModel { MaintenanceId = id, Type = type, CounterId = 3, Interval = interval, UnitOfMeasure = unit, CreationDate = created, Deadline = deadline, UserId = userId, Title = "task" + id };
 

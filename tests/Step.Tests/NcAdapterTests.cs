@@ -24,21 +24,11 @@ namespace Step.Tests
     {
         private readonly DateTime now = DateTime.Now;
 
-        private static void Seed(params object[] rows)
-        {
-            using (var ctx = new StepDbContext())
-            {
-                foreach (var row in rows)
-                    ctx.Set(row.GetType()).Add(row);
-                ctx.SaveChanges();
-            }
-        }
-
         // Users 1 (rank 1), 2 (rank 5) and 3 (rank 10, CMS admin) on machine 1.
         private static void SeedUsers()
         {
             for (int i = 1; i <= 3; i++)
-                Seed(new DbRoleModel { RoleId = i, Name = "role" + i, Rank = new[] { 1, 5, 10 }[i - 1], IsCmsAdmin = i == 3 },
+                Save(new DbRoleModel { RoleId = i, Name = "role" + i, Rank = new[] { 1, 5, 10 }[i - 1], IsCmsAdmin = i == 3 },
                     new DbUserModel { UserId = i, Name = new[] { "ann", "bob", "cms" }[i - 1] },
                     new DbMachineUserModel { UserId = i, MachineId = 1, RoleId = i });
         }
@@ -284,7 +274,7 @@ namespace Step.Tests
         public void FunctionsAccess()
         {
             Nc.FunctionAccess.AddRange(new[] { new FunctionalityModel { Id = 100, Active = true }, new FunctionalityModel { Id = 101 }, new FunctionalityModel { Id = 102, Active = true } });
-            Seed(new DbFunctionalityModel { FunctionalityId = 1, Name = "tools", PlcFunctionId = 100 },
+            Save(new DbFunctionalityModel { FunctionalityId = 1, Name = "tools", PlcFunctionId = 100 },
                 new DbFunctionalityModel { FunctionalityId = 2, Name = "alarms", PlcFunctionId = 101 },
                 new DbFunctionalityModel { FunctionalityId = 3, Name = "other", PlcFunctionId = 999 });
 
@@ -302,7 +292,7 @@ namespace Step.Tests
             SeedUsers();
             Nc.Counters.AddRange(new[] { new CounterModel { Id = 3, Value = 7325 }, new CounterModel { Id = 4, Value = 600 } });
             var performedAt = now.AddDays(-1);
-            Seed(Task(1, TIME, counterId: 3, interval: 4), Task(2, DATE, createdDaysAgo: 10, deadlineInDays: 10),
+            Save(Task(1, TIME, counterId: 3, interval: 4), Task(2, DATE, createdDaysAgo: 10, deadlineInDays: 10),
                 Task(3, FREQ, userId: 2, interval: 2, unit: DAYS, createdDaysAgo: 1), Performed(1, 1, performedAt, counterMinutes: 2));
 
             Assert.False(adapter.GetMainenancesCounter(out var counters).IsError());
@@ -324,7 +314,7 @@ namespace Step.Tests
             SeedUsers();
             // 7,325 s is 122 whole minutes; 18,000 s is 300.
             Nc.Counters.AddRange(new[] { new CounterModel { Id = 3, Value = 7325 }, new CounterModel { Id = 4, Value = 18000 } });
-            Seed(Task(1, TIME, counterId: 3, interval: 4), Task(2, TIME, counterId: 3, interval: 4), Task(3, TIME, counterId: 4, interval: 4),
+            Save(Task(1, TIME, counterId: 3, interval: 4), Task(2, TIME, counterId: 3, interval: 4), Task(3, TIME, counterId: 4, interval: 4),
                 Performed(1, 2, now, counterMinutes: 2));
 
             var list = ListFor(1);
@@ -338,7 +328,7 @@ namespace Step.Tests
         {
             SeedUsers();
             Nc.Counters.Add(new CounterModel { Id = 3, Value = 7325 });
-            Seed(Task(1, TIME, counterId: 3, interval: 4), Task(2, DATE, createdDaysAgo: 10, deadlineInDays: 10),
+            Save(Task(1, TIME, counterId: 3, interval: 4), Task(2, DATE, createdDaysAgo: 10, deadlineInDays: 10),
                 Task(3, FREQ, interval: 2, unit: DAYS, createdDaysAgo: 1), Task(4, DATE, createdDaysAgo: 10, deadlineInDays: 10),
                 Task(5, FREQ, interval: 1, unit: DAYS, createdDaysAgo: 30), Performed(1, 4, now.AddDays(-1)), Performed(2, 5, now.AddHours(-12)));
 
@@ -356,7 +346,7 @@ namespace Step.Tests
         public void Maintenances_RightsAreSetForEachTask()
         {
             SeedUsers();
-            Seed(Task(1, DATE, deadlineInDays: 1), Task(2, DATE, userId: 2, deadlineInDays: 1), Task(3, DATE, userId: null, deadlineInDays: 1));
+            Save(Task(1, DATE, deadlineInDays: 1), Task(2, DATE, userId: 2, deadlineInDays: 1), Task(3, DATE, userId: null, deadlineInDays: 1));
 
             Assert.Equal(new[] { "task1 True True False", "task2 False False False", " False False True" },
                 ListFor(1).Select(x => $"{x.Title} {x.CanEdit} {x.CanPerform} {x.CreatedByCms}"));
@@ -368,7 +358,7 @@ namespace Step.Tests
         public void Maintenances_ControlWordMinus2_HidesLastPerformedDateAndMaintainer()
         {
             SeedUsers();
-            Seed(Task(1, DATE, createdDaysAgo: 1, deadlineInDays: 1), Performed(1, 1, now, controlWord: -2));
+            Save(Task(1, DATE, createdDaysAgo: 1, deadlineInDays: 1), Performed(1, 1, now, controlWord: -2));
             var task = ListFor(1).Single();
             Assert.Null(task.LastPerformedDate);
             Assert.Null(task.Maintainer);

@@ -18,16 +18,6 @@ namespace Step.Tests
 {
     public class NcToolTableAdapterTests : AdapterTestBase<NcToolTableAdapter>
     {
-        private static void Db(params object[] rows)
-        {
-            using (var ctx = new StepDbContext())
-            {
-                foreach (object row in rows)
-                    ctx.Set(row.GetType()).Add(row);
-                ctx.SaveChanges();
-            }
-        }
-
         private static T Row<T>(params object[] key) where T : class
         {
             using (var ctx = new StepDbContext())
@@ -55,7 +45,7 @@ namespace Step.Tests
             Nc.Offsets[1] = new OffsetModel { Id = 1, Length = 10 };
             Nc.Offsets[2] = new OffsetModel { Id = 2, Length = 20 };
             Nc.Offsets[3] = new OffsetModel { Id = 3, Length = 30 };
-            Db(new DbNcFamilyModel { FamilyId = 1, Name = "f1", LeftSize = 2, RightSize = 2 },
+            Save(new DbNcFamilyModel { FamilyId = 1, Name = "f1", LeftSize = 2, RightSize = 2 },
                 new DbNcFamilyModel { FamilyId = 2, Name = "f2", LeftSize = 2, RightSize = 4 },
                 new DbNcShankModel { ShankId = 1, MagazineId = 1, PositionId = 5 },
                 new DbNcShankModel { ShankId = 2 },
@@ -94,12 +84,12 @@ namespace Step.Tests
             var opt = ServerConfig.ToolManagerConfig;
             Nc.MagazineConfig.Add(Magazine(1, 10));
             Nc.NcTools.Add(new NcToolModel { ToolId = 9 });
-            Db(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 1 },
+            Save(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 1 },
                 new DbNcToolModel { ToolId = 1, FamilyId = 1, ShankId = 1, OffsetId1 = 1 });
             opt.FamilyOpt = opt.ShankOpt = opt.OffsetOpt = false;
             Ok(adapter.SetupNcToolManager());
 
-            Db(new DbNcToolModel { ToolId = 2, FamilyId = 3, ShankId = 4, OffsetId1 = 5, OffsetId2 = 6, OffsetId3 = 7 });
+            Save(new DbNcToolModel { ToolId = 2, FamilyId = 3, ShankId = 4, OffsetId1 = 5, OffsetId2 = 6, OffsetId3 = 7 });
             Nc.MagazineBlocks.Add(1);
             Fails(OPTION_NOT_CONSISTENT_ERROR, adapter.SetupNcToolManager());
             opt.FamilyOpt = true;
@@ -247,7 +237,7 @@ namespace Step.Tests
         public void CheckIfShankCanFit_StraightMagazine()
         {
             MountedTable();
-            Db(new DbNcShankModel { ShankId = 3, MagazineId = 1, PositionId = 10 }, new DbNcToolModel { ToolId = 3, FamilyId = 1, ShankId = 3 });
+            Save(new DbNcShankModel { ShankId = 3, MagazineId = 1, PositionId = 10 }, new DbNcToolModel { ToolId = 3, FamilyId = 1, ShankId = 3 });
             // shank 2 reaches 1 position to the left and 2 to the right; tool 1 at 5 reaches 1 each side
             var shank = Shank(2);
 
@@ -266,7 +256,7 @@ namespace Step.Tests
         {
             MountedTable();
             Nc.MagazineConfig.AddRange(new[] { Magazine(2, 12, NC_MAGAZINE_TYPE.CIRCULAR), Magazine(3, 12, NC_MAGAZINE_TYPE.CIRCULAR) });
-            Db(new DbNcShankModel { ShankId = 3, MagazineId = 2, PositionId = 12 }, new DbNcToolModel { ToolId = 3, FamilyId = 1, ShankId = 3 },
+            Save(new DbNcShankModel { ShankId = 3, MagazineId = 2, PositionId = 12 }, new DbNcToolModel { ToolId = 3, FamilyId = 1, ShankId = 3 },
                 new DbNcShankModel { ShankId = 4, MagazineId = 3, PositionId = 1 }, new DbNcToolModel { ToolId = 4, FamilyId = 1, ShankId = 4 });
             var shank = Shank(2);
 
@@ -301,7 +291,7 @@ namespace Step.Tests
         public void ControlDroppingAfterTheLock_RestoresItsBackup()
         {
             MountedTable();
-            Db(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 1 });
+            Save(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 1 });
             var held = new List<NcFamilyModel> { new NcFamilyModel { FamilyId = 1, Name = "held" } };
             Nc.NcFamilies = held;
             var dropper = new Dropper(Nc);
@@ -365,7 +355,7 @@ namespace Step.Tests
         {
             Nc.MagazineConfig.AddRange(new[] { Magazine(1, 10), Magazine(2, 24, NC_MAGAZINE_TYPE.CIRCULAR) });
             Nc.MagazineStatus = new Dictionary<int, bool> { [1] = true, [2] = false };
-            Db(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 1 }, new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 2 });
+            Save(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 1 }, new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 2 });
 
             Ok(adapter.GetMagazineConfiguration(out List<NcMagazineConfigModel> config));
             Assert.Equal(new[] { "1:10:STRAIGHT", "2:24:CIRCULAR" }, config.Select(x => x.Id + ":" + x.MaxPositions + ":" + x.Type));
@@ -384,7 +374,7 @@ namespace Step.Tests
         public void EditingAndSending()
         {
             MountedTable();
-            Db(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 5 }, new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 6, Disabled = true });
+            Save(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 5 }, new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 6, Disabled = true });
 
             Ok(adapter.StartEditData());
             Assert.True(Nc.EditingData);
