@@ -467,8 +467,7 @@ namespace Step.NC
                 var maintenances = maintenancesController.FindAll();
 
                 // These locals are declared outside the loop, so each task sees the previous
-                // task's values when its branch does not set them. A DATE task already performed
-                // keeps the prior counter and plcCounter. An unmatched Type keeps every value.
+                // task's values when its branch does not set them. An unmatched Type keeps every value.
                 double completionPercentage = 0;
                 TimeSpan timeOfCompletion = new TimeSpan();
                 CounterModel counter = new CounterModel();
@@ -508,6 +507,8 @@ namespace Step.NC
                             break;
 
                         case Constants.MAINTENANCE_TYPE.DATE:
+                            counter = new CounterModel();
+                            plcCounter = 0;
                             if (performedMaintenance != null)
                             {
                                 // Once a date task has any performed record, it counts as fully
@@ -524,8 +525,6 @@ namespace Step.NC
                                 // which yields infinity or NaN, not an exception.
                                 completionPercentage = (((TimeSpan)(DateTime.Now - currMaintenance.CreationDate)).TotalMinutes * 100) / ((TimeSpan)(currMaintenance.Deadline - currMaintenance.CreationDate)).TotalMinutes;
                                 timeOfCompletion = currMaintenance.Deadline - DateTime.Now;
-                                counter = new CounterModel();
-                                plcCounter = 0;
                             }
                             break;
 

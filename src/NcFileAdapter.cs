@@ -202,9 +202,9 @@ namespace Step.NC
             }
             else
             {
-                // Unpack the job and upload it from the default job directory
+                // Unpack the job and upload it from the process's job directory
                 DTOJobModel jobModel = SupportFunctions.UnpackJobAndReadMetadata(localPath+fileName, processId);
-                return numericalControl.FILES_WUploadJobFilesAndActivate(processId, "C:\\CMS\\Active\\TMP\\pp\\job\\",
+                return numericalControl.FILES_WUploadJobFilesAndActivate(processId, "C:\\CMS\\Active\\TMP\\pp\\job\\\\" + processId + "\\",
                     "main.cnc");
             }
         }

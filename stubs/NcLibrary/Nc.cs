@@ -871,15 +871,15 @@ namespace CMS_CORE_Library
             return Ok;
         }
 
-        // Activates folder + mainFile as a job on the process; its lines are those of the local file when it is there.
+        // Activates folder + mainFile as a job on the process, with the lines of that local file; not found when it is missing.
         public CmsError FILES_WUploadJobFilesAndActivate(ushort process, string folder, string mainFile)
         {
             if (Off(out CmsError err)) return err;
             if (folder == null || string.IsNullOrEmpty(mainFile)) return BadArgs;
             string localFile = new[] { folder + mainFile, Path.Combine(folder, mainFile) }.FirstOrDefault(File.Exists);
-            if (FindProcess(process) == null) return NotFound;
+            if (localFile == null || FindProcess(process) == null) return NotFound;
             Activate(process, new InfoFile { Name = mainFile, AbsolutePath = folder + mainFile,
-                Content = localFile == null ? new List<string>() : File.ReadAllLines(localFile).ToList() }, PROGRAM_TYPE_ENUM.JOB);
+                Content = File.ReadAllLines(localFile).ToList() }, PROGRAM_TYPE_ENUM.JOB);
             return Ok;
         }
 

@@ -329,17 +329,19 @@ namespace Step.Tests
             SeedUsers();
             Nc.Counters.Add(new CounterModel { Id = 3, Value = 7325 });
             Save(Task(1, TIME, counterId: 3, interval: 4), Task(2, DATE, createdDaysAgo: 10, deadlineInDays: 10),
-                Task(3, FREQ, interval: 2, unit: DAYS, createdDaysAgo: 1), Task(4, DATE, createdDaysAgo: 10, deadlineInDays: 10),
-                Task(5, FREQ, interval: 1, unit: DAYS, createdDaysAgo: 30), Performed(1, 4, now.AddDays(-1)), Performed(2, 5, now.AddHours(-12)));
+                Task(3, TIME, counterId: 3, interval: 4), Task(4, FREQ, interval: 2, unit: DAYS, createdDaysAgo: 1),
+                Task(5, TIME, counterId: 3, interval: 4), Task(6, DATE, createdDaysAgo: 10, deadlineInDays: 10),
+                Task(7, TIME, counterId: 3, interval: 4), Task(8, FREQ, interval: 1, unit: DAYS, createdDaysAgo: 30),
+                Performed(1, 6, now.AddDays(-1)), Performed(2, 8, now.AddHours(-12)));
 
             var list = ListFor(1);
-            Assert.Equal(new[] { 51, 50, 50, 100, 50 }, list.Select(x => x.PercentageOfCompletion));
-            Assert.Equal(new[] { "2 0 0", "3 0 0" }, list.Skip(1).Take(2).Select(x => $"{x.Id} {x.PlcCounter} {x.OriginalPlcCounter}"));
+            Assert.Equal(new[] { 51, 50, 51, 50, 51, 100, 51, 50 }, list.Select(x => x.PercentageOfCompletion));
+            Assert.Equal(new[] { "2 0 0", "4 0 0", "6 0 0", "8 0 0" },
+                list.Where(x => x.Type != "TIME").Select(x => $"{x.Id} {x.PlcCounter} {x.OriginalPlcCounter}"));
             Assert.Equal(10, list[1].MissingDays.TotalDays, 2);
-            Assert.Equal(1, list[2].MissingDays.TotalDays, 2);
-            Assert.Equal(TimeSpan.Zero, list[3].MissingDays);
-            Assert.Equal(0.5, list[4].MissingDays.TotalDays, 2);
-            Assert.Equal((0u, 0u), (list[4].PlcCounter, list[4].OriginalPlcCounter));
+            Assert.Equal(1, list[3].MissingDays.TotalDays, 2);
+            Assert.Equal(TimeSpan.Zero, list[5].MissingDays);
+            Assert.Equal(0.5, list[7].MissingDays.TotalDays, 2);
         }
 
         [Fact]

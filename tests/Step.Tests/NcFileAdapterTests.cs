@@ -188,6 +188,7 @@ namespace Step.Tests
             Nc.SelectedProcess = 2;
             Assert.False(adapter.UploadPartProgramAndActivate(dir, Job("p.job", "G2 Z3"), out _).IsError());
             Assert.EndsWith("main.cnc", Active(2).Path);
+            Assert.Equal(new[] { "G2 Z3" }, Active(2).IsoLines);
             Nc.SelectedProcess = 2;
             Assert.False(adapter.GetActiveFileInfo("p.job", out DTOActiveImageAndNameDataModel file).IsError());
             Assert.Equal(JobImage, file.Image);
