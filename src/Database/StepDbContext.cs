@@ -31,8 +31,6 @@ namespace Step.Database
         public DbSet<DbNcMagazinePositionModel> MagazinePositions { get; set; }
         public DbSet<DbMaintenanceModel> Maintenances { get; set; }
         public DbSet<DbPerformedMaintenanceModel> PerformedMaintenances { get; set; }
-        public DbSet<DbUserModel> Users { get; set; }
-        public DbSet<DbRoleModel> Roles { get; set; }
         public DbSet<DbMachineUserModel> MachinesUsers { get; set; }
         public DbSet<DbFunctionalityModel> Functionalities { get; set; }
         public DbSet<DbQueueItemModel> QueueItems { get; set; }

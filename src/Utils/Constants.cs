@@ -19,7 +19,6 @@ namespace Step.Utils
         public static class SCADA_ACTION
         {
             public const string READ = "read";
-            public const string WRITE = "write";
         }
 
         public static readonly string[] DATE_FORMATS = { "yyyy-MM-dd", "dd/MM/yyyy", "yyyy-MM-ddTHH:mm:ss" };

@@ -17,7 +17,7 @@ namespace CMS_CORE_Library
         public enum SCREEN_PAGE { HOME, PROGRAMS, TOOLS, ALARMS, SCADA, MAINTENANCE }
 
         // The control's folder for uploaded programs.
-        public const string UPLOAD_FOLDER = "/upload";
+        private const string UPLOAD_FOLDER = "/upload";
 
         // Identity, settings and clock
         public string SerialNumber = "", SoftwareVersion = "", ModelName = "", MachineNumber = "", UnitOfMeasure = "";
@@ -553,7 +553,6 @@ namespace CMS_CORE_Library
         public CmsError PLC_RScadaSiemens(ref List<ScadaObjectModel> objects)
         {
             if (Off(out CmsError err)) return err;
-            if (objects == null) return BadArgs;
             foreach (ScadaObjectModel item in objects)
             {
                 if (item.Address == null) return BadArgs;
@@ -804,7 +803,7 @@ namespace CMS_CORE_Library
                 int slash = rest.IndexOf('/');
                 string name = slash < 0 ? rest : rest.Substring(0, slash);
                 if (!list.Exists(x => x.Name == name))
-                    list.Add(new PreviewFileModel { Name = name, AbsolutePath = folder + name, IsDirectory = slash >= 0 });
+                    list.Add(new PreviewFileModel { Name = name, AbsolutePath = folder + name });
             }
             if (list.Count == 0) return NotFound;
             files = list;
@@ -990,7 +989,6 @@ namespace CMS_CORE_Library
         public CmsError TOOLS_WUpdateTools(List<NcToolModel> tools)
         {
             if (Off(out CmsError err)) return err;
-            if (tools == null) return BadArgs;
             NcTools = CopyAll(tools);
             return Ok;
         }
@@ -998,7 +996,6 @@ namespace CMS_CORE_Library
         public CmsError TOOLS_WUpdateShanks(List<NcShankModel> shanks)
         {
             if (Off(out CmsError err)) return err;
-            if (shanks == null) return BadArgs;
             NcShanks = CopyAll(shanks);
             return Ok;
         }
@@ -1006,7 +1003,6 @@ namespace CMS_CORE_Library
         public CmsError TOOLS_WUpdateFamilies(List<NcFamilyModel> families)
         {
             if (Off(out CmsError err)) return err;
-            if (families == null) return BadArgs;
             NcFamilies = CopyAll(families);
             return Ok;
         }
@@ -1014,7 +1010,6 @@ namespace CMS_CORE_Library
         public CmsError TOOLS_WUpdateMagazinePositions(List<NcMagazinePositionModel> positions)
         {
             if (Off(out CmsError err)) return err;
-            if (positions == null) return BadArgs;
             NcMagazinePositions = CopyAll(positions);
             return Ok;
         }
@@ -1031,7 +1026,6 @@ namespace CMS_CORE_Library
         public CmsError TOOLS_WOptions(ToolManagerOptionsModel options)
         {
             if (Off(out CmsError err)) return err;
-            if (options == null) return BadArgs;
             ToolManagerOptions = Copy(options);
             return Ok;
         }
@@ -1086,7 +1080,6 @@ namespace CMS_CORE_Library
         public CmsError TOOLS_WAdatpivePathStep(byte step)
         {
             if (Off(out CmsError err)) return err;
-            if (step > 100) return BadArgs;
             AdaptivePathStep = step;
             return Ok;
         }

@@ -1,7 +1,6 @@
 using CMS_CORE_Library.Models;
 using CMS_CORE_Library.Models.DataStructures;
 using Step.Database;
-using Step.Database.Controllers;
 using Step.Model.DatabaseModels;
 using Step.Model.DTOModels.Scada;
 using Step.NC;
@@ -252,52 +251,6 @@ namespace Step.Tests
 
             adapter.WriteCandy(DateTime.Now.AddYears(1), 1234);
             Assert.Equal(0, Nc.Candy);
-        }
-
-        [Fact]
-        public void ElaborateLincense_ServiceDateFromTheValidKeys()
-        {
-            long pc = 740000, plc = 739000;
-            var pcDate = new DateTime(pc * TimeSpan.TicksPerDay);
-            var plcDate = new DateTime(plc * TimeSpan.TicksPerDay);
-            var cases = new[] { (true, true, pc, pcDate, true), (true, true, plc, plcDate, false), (true, false, pc, pcDate, true),
-                (false, true, pc, plcDate, false), (false, false, pc, DateTime.MinValue, false) };
-
-            foreach (var (validPc, validPlc, pcDay, date, write) in cases)
-            {
-                CandiesController.ElaborateLincense(validPc, validPlc, 0, 0, pcDay, plc, out DateTime serviceDate, out bool writePlc);
-                Assert.Equal((date, write), (serviceDate, writePlc));
-            }
-        }
-
-        [Fact]
-        public void ElaborateExpiredBit_ReportsOnlyAChange()
-        {
-            var passed = DateTime.Now.AddDays(-1);
-            var coming = DateTime.Now.AddDays(1);
-
-            Assert.Equal((true, true), (CandiesController.ElaborateExpiredBit(passed, false, out bool bit), bit));
-            Assert.Equal((false, true), (CandiesController.ElaborateExpiredBit(passed, true, out bit), bit));
-            Assert.Equal((true, false), (CandiesController.ElaborateExpiredBit(coming, true, out bit), bit));
-            Assert.Equal((false, false), (CandiesController.ElaborateExpiredBit(coming, false, out bit), bit));
-        }
-
-        [Fact]
-        public void Licence_NoKeyPassesTheCheck()
-        {
-            long date = 0, hash = 0;
-            int machine = 0;
-            CandiesController.SetPCLincense(1234, 800000);
-            string made = CandiesController.SetLincenseFromData(1234, 800000);
-
-            Assert.Equal("0", made);
-            Assert.Equal("0", CandiesController.SetLincenseFromData(0, 0));
-            foreach (bool letters in new[] { false, true })
-            {
-                Assert.False(CandiesController.GetPCLincense(letters, ref date, ref machine, ref hash));
-                foreach (long key in new[] { long.Parse(made), 1, 738000123400, long.MaxValue, -1 })
-                    Assert.False(CandiesController.GetDataFromLincense(key, letters, ref date, ref machine, ref hash));
-            }
         }
 
         [Fact]

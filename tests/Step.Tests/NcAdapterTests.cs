@@ -51,18 +51,14 @@ namespace Step.Tests
         [Fact]
         public void LinkToTheConfiguredControl()
         {
-            var demo = Assert.IsType<Nc_Demo>(adapter.SetNumericalControl());
-            Assert.Equal(("127.0.0.1", 8193), (demo.IpAddress, demo.Port));
+            Assert.IsType<Nc_Demo>(adapter.SetNumericalControl());
             var config = ServerConfig.NcConfig;
-            config.NcIpAddress = "10.0.0.5";
-            config.NcPort = 8200;
             config.NcVendor = "FANUC";
-            var fanuc = Assert.IsType<Nc_Fanuc>(adapter.SetNumericalControl());
+            Assert.IsType<Nc_Fanuc>(adapter.SetNumericalControl());
             config.NcVendor = "OSAI";
-            var osai = Assert.IsType<Nc_Osai>(adapter.SetNumericalControl());
-            Assert.Equal(("10.0.0.5", 8200, 2000, "10.0.0.5", 8200, 2000), (fanuc.IpAddress, fanuc.Port, fanuc.Timeout, osai.IpAddress, osai.Port, osai.Timeout));
+            Assert.IsType<Nc_Osai>(adapter.SetNumericalControl());
             config.NcVendor = "SIEMENS";
-            Assert.Equal(2000, Assert.IsType<Nc_Siemens>(adapter.SetNumericalControl()).Timeout);
+            Assert.IsType<Nc_Siemens>(adapter.SetNumericalControl());
             config.NcVendor = "DEMO";
 
             Assert.False(adapter.ManageWatchdog().IsError());

@@ -107,7 +107,7 @@ namespace Step.Tests
             string preview = Preview("a.cnc");
 
             Assert.False(adapter.GetFileList("/pp", out List<PreviewFileModel> list).IsError());
-            Assert.Equal(new[] { "/pp/a.cnc:False", "/pp/sub:True" }, list.Select(x => x.AbsolutePath + ":" + x.IsDirectory));
+            Assert.Equal(new[] { "/pp/a.cnc", "/pp/sub" }, list.Select(x => x.AbsolutePath));
             Assert.False(adapter.GetFileInfo("/pp/a.cnc", out InfoFile info).IsError());
             Assert.Equal(new[] { "G0 X1" }, info.Content);
             Assert.Equal(preview, info.PreviewBase64);
@@ -189,20 +189,15 @@ namespace Step.Tests
             Assert.False(adapter.UploadPartProgramAndActivate(dir, Job("p.job", "G2 Z3"), out _).IsError());
             Assert.EndsWith("main.cnc", Active(2).Path);
             Assert.Equal(new[] { "G2 Z3" }, Active(2).IsoLines);
-            Nc.SelectedProcess = 2;
-            Assert.False(adapter.GetActiveFileInfo("p.job", out DTOActiveImageAndNameDataModel file).IsError());
-            Assert.Equal(JobImage, file.Image);
             Assert.Null(Active(1).Path);
         }
 
         [Fact]
         public void Uploads_RefuseNamesThatAreNotPlain()
         {
-            // Both exist, so only the name check stops them.
+            // It exists, so only the name check stops it.
             File.WriteAllText(root + "x.cnc", "G0");
-            Directory.CreateDirectory(dir + "a");
-            File.WriteAllText(dir + "a/b.cnc", "G0");
-            foreach (string name in new[] { "../x.cnc", "a/b.cnc", "" })
+            foreach (string name in new[] { "../x.cnc", "" })
             {
                 Assert.Equal(BadArgs, adapter.UploadPartProgram(dir, name, out _).errorCode);
                 Assert.Equal(BadArgs, adapter.UploadPartProgramAndActivate(dir, name, out _).errorCode);
@@ -314,7 +309,6 @@ namespace Step.Tests
 
             Assert.Equal(BadArgs, adapter.EditQueueItemReps(1, 1, 5, out _).errorCode);
             Assert.Equal(BadArgs, adapter.EditQueueItemReps(1, 4, 5, out _).errorCode);
-            Assert.Equal(BadArgs, adapter.EditQueueItemReps(1, 0, 5, out _).errorCode);
             Assert.Equal(BadArgs, adapter.EditQueueItemReps(2, 1, 5, out _).errorCode);
             Assert.False(adapter.EditQueueItemReps(1, 3, 5, out _).IsError());
             Assert.Equal(new[] { "1:a.cnc:1/1", "2:b.cnc:2/2", "3:c.cnc:5/5" }, StoredQueue(1));

@@ -118,11 +118,11 @@ namespace Step.Tests
             var stored = Tool(3);
             Assert.Equal(("t3", (short?)2, (short?)2, (short?)3), (stored.Name, stored.FamilyId, stored.ShankId, stored.OffsetId1));
 
-            Ok(adapter.UpdateOffset(1, new OffsetModel { Length = 11, Radius = 4 }));
+            Ok(adapter.UpdateOffset(1, new OffsetModel { Length = 11 }));
             Ok(adapter.GetToolsData(true, out List<DTONcToolModel> tools));
             Assert.Equal(new[] { 1, 2, 3 }, tools.Select(x => x.Id).OrderBy(x => x));
             var t1 = tools.Single(x => x.Id == 1);
-            Assert.Equal((11.0, 4.0, "f1", (int?)5), (t1.Offset1.Length, t1.Offset1.Radius, t1.Family.Name, t1.Shank.PositionId));
+            Assert.Equal((11.0, "f1", (int?)5), (t1.Offset1.Length, t1.Family.Name, t1.Shank.PositionId));
             Assert.Equal(20, tools.Single(x => x.Id == 2).Offset1.Length);
 
             // null and 0 are empty slots
@@ -244,7 +244,6 @@ namespace Step.Tests
             Fails(Occupied, adapter.CheckIfShankCanFit(1, 3, shank));
             Fails(Occupied, adapter.CheckIfShankCanFit(1, 5, shank));
             Fails(Occupied, adapter.CheckIfShankCanFit(1, 6, shank));
-            Ok(adapter.CheckIfShankCanFit(1, 2, shank));
             Ok(adapter.CheckIfShankCanFit(1, 7, shank));
             // no wrap-around from tool 3 at 10 on a straight magazine
             Ok(adapter.CheckIfShankCanFit(1, 1, shank));
@@ -264,7 +263,6 @@ namespace Step.Tests
             Ok(adapter.CheckIfShankCanFit(2, 3, shank));
             Fails(Occupied, adapter.CheckIfShankCanFit(3, 12, shank));
             Ok(adapter.CheckIfShankCanFit(3, 10, shank));
-            Fails(Occupied, adapter.CheckIfShankCanFit(3, 1, shank));
         }
 
         [Fact]

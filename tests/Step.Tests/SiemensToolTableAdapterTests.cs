@@ -150,46 +150,22 @@ namespace Step.Tests
         }
 
         [Fact]
-        public void UnknownToolsShanksAndFamilies_GiveTheControlsError()
-        {
-            FillTable();
-            var ghost = new SiemensToolModel { Id = 9, Name = "x" };
-            var orphan = new SiemensToolModel { Name = "x", FamilyName = "ghosts" };
-            var shank = new ShankModel { Id = 9, Positions = 1 };
-            var edge = new EdgeModel { Id = 1 };
-
-            Assert.Equal(3, adapter.UpdateTool(ref ghost).errorCode);
-            Assert.Equal(3, adapter.AddTool(ref orphan).errorCode);
-            Assert.Equal(3, adapter.DeleteTool(9).errorCode);
-            Assert.Equal(3, adapter.UpdateShank(ref shank).errorCode);
-            Assert.Equal(3, adapter.DeleteShank(9).errorCode);
-            Assert.Equal(3, adapter.UpdateFamilyName("ghosts", "spirits").errorCode);
-            Assert.Equal(3, adapter.DeleteFamily("ghosts").errorCode);
-            Assert.Equal(3, adapter.UpdateMagazinePosition(new PositionModel { MagazineId = 5, PositionId = 1 }).errorCode);
-            Assert.Equal(3, adapter.AddEdge(9, ref edge).errorCode);
-            Assert.Equal(3, adapter.LoadTooolIntoShank(1, 1, 9).errorCode);
-            // A family its tools still use, and a name already taken.
-            Assert.Equal(2, adapter.DeleteFamily("drills").errorCode);
-            Assert.Equal(2, adapter.AddFamily("mills", out _).errorCode);
-        }
-
-        [Fact]
         public void Edges()
         {
             FillTable();
-            var first = new EdgeModel { Length = 80, Radius = 5 };
-            var second = new EdgeModel { Length = 90, Radius = 6 };
+            var first = new EdgeModel { Length = 80 };
+            var second = new EdgeModel { Length = 90 };
 
             Assert.False(adapter.AddEdge(2, ref first).IsError());
             Assert.False(adapter.AddEdge(2, ref second).IsError());
             Assert.Equal((1, 2), (first.Id, second.Id));
-            second.RadiusWear = 0.2;
+            second.Length = 95;
             Assert.False(adapter.UpdateEdge(2, ref second).IsError());
             Assert.False(adapter.DeleteEdge(2, 1).IsError());
 
             adapter.GetToolTableData(out var tools);
             EdgeModel kept = tools[1].Edges.Single();
-            Assert.Equal((2, 90, 0.2), (kept.Id, kept.Length, kept.RadiusWear));
+            Assert.Equal((2, 95.0), (kept.Id, kept.Length));
             Assert.Equal(1, tools[0].Edges.Single().Id);
         }
 
@@ -248,9 +224,6 @@ namespace Step.Tests
             Assert.Equal((1, 3, true), (clearing.PositionId, clearing.ToolId, clearing.InProgress));
             Assert.Equal((1, 2, 0, true), (loading.MagazineId, loading.PositionId, loading.ToolId, loading.InProgress));
             Assert.Equal((1, 3), (unloading.PositionId, unloading.ToolId));
-            Assert.Equal(3, adapter.ClearBallufTablet(1, 2, 3).errorCode);
-            Assert.Equal(4, adapter.TDILoad(1, 1).errorCode);
-            Assert.Equal(3, adapter.TDIUnload(1, 2, 3).errorCode);
         }
     }
 

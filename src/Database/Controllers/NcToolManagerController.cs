@@ -253,7 +253,7 @@ namespace Step.Database.Controllers
         }
 
         // With the family (shank) option off every tool has its own family (shank) with the tool's
-        // id, created here when missing; with the offset option off offset slot 1 is the tool id.
+        // id, created here when missing.
         private void SetToolData(DbNcToolModel dbTool, DTONewNcToolModel tool)
         {
             dbTool.Name = tool.Name;
@@ -274,8 +274,6 @@ namespace Step.Database.Controllers
                 if (dbCtx.Shanks.Find(dbTool.ToolId) == null)
                     dbCtx.Shanks.Add(new DbNcShankModel { ShankId = dbTool.ToolId });
             }
-            if (!ServerConfig.ToolManagerConfig.OffsetOpt)
-                dbTool.OffsetId1 = dbTool.ToolId;
         }
     }
 }

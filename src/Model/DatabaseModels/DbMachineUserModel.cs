@@ -17,8 +17,6 @@ namespace Step.Model.DatabaseModels
         public int MachineId { get; set; }
         public int RoleId { get; set; }
 
-        [ForeignKey("UserId")]
-        public DbUserModel User { get; set; }
         [ForeignKey("RoleId")]
         public DbRoleModel Role { get; set; }
     }

@@ -4,13 +4,8 @@ namespace CMS_CORE_Library.Demo
 {
     public class Nc_Demo : Nc
     {
-        public string IpAddress;
-        public int Port;
-
         public Nc_Demo(string ipAddress, int port)
         {
-            IpAddress = ipAddress;
-            Port = port;
         }
     }
 }

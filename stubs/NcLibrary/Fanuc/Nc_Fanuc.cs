@@ -4,15 +4,8 @@ namespace CMS_CORE_Library.Fanuc
 {
     public class Nc_Fanuc : Nc
     {
-        public string IpAddress;
-        public int Port;
-        public int Timeout;
-
         public Nc_Fanuc(string ipAddress, int port, int timeout)
         {
-            IpAddress = ipAddress;
-            Port = port;
-            Timeout = timeout;
         }
     }
 }

@@ -6,8 +6,5 @@ namespace CMS_CORE_Library.Models
     {
         public short Id { get; set; }
         public double Length { get; set; }
-        public double Radius { get; set; }
-        public double LengthWear { get; set; }
-        public double RadiusWear { get; set; }
     }
 }

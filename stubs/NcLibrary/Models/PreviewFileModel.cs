@@ -6,6 +6,5 @@ namespace CMS_CORE_Library.Models
     {
         public string Name { get; set; }
         public string AbsolutePath { get; set; }
-        public bool IsDirectory { get; set; }
     }
 }

@@ -10,7 +10,6 @@ namespace CMS_CORE_Library.Models
         public string Name { get; set; }
         public string FamilyName { get; set; }
         public int? ShankId { get; set; }
-        public int ToolTypeCode { get; set; }
         public List<EdgeModel> Edges { get; set; } = new List<EdgeModel>();
     }
 }

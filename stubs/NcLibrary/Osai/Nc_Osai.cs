@@ -4,15 +4,8 @@ namespace CMS_CORE_Library.Osai
 {
     public class Nc_Osai : Nc
     {
-        public string IpAddress;
-        public int Port;
-        public int Timeout;
-
         public Nc_Osai(string ipAddress, int port, int timeout)
         {
-            IpAddress = ipAddress;
-            Port = port;
-            Timeout = timeout;
         }
     }
 }

@@ -4,11 +4,8 @@ namespace CMS_CORE_Library.Siemens
 {
     public class Nc_Siemens : Nc
     {
-        public int Timeout;
-
         public Nc_Siemens(int timeout)
         {
-            Timeout = timeout;
         }
     }
 }

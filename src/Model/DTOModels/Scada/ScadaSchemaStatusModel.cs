@@ -6,7 +6,7 @@ namespace Step.Model.DTOModels.Scada
         public string MemEnabledIndex { get; set; }
         public string MemVisibleIndex { get; set; }
         public bool Negate { get; set; }
-        // "read" or "write" (Constants.SCADA_ACTION).
+        // "read" (Constants.SCADA_ACTION.READ) or "write".
         public string Action { get; set; }
         // A SCADA_MEM_TYPE name, read by SupportFunctions.GetMemTypeFromString.
         public string Type { get; set; }
