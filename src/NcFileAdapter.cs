@@ -90,14 +90,14 @@ namespace Step.NC
         public CmsError LocalPartProgramFileInfo(string path, out InfoFile fileInfo)
         {
             FileInfo f = new FileInfo(path);
-            StreamReader strm = new StreamReader(path);
+            using StreamReader strm = new StreamReader(path);
             int lineCnt = 0;
             string line = "";
             fileInfo = new InfoFile
             {
                 Name = f.Name,
                 CreationDate = f.CreationTime,
-                LastModDate = f.LastAccessTime,
+                LastModDate = f.LastWriteTime,
                 AbsolutePath = path,
             };
             fileInfo.Content = new List<string>();
@@ -144,6 +144,7 @@ namespace Step.NC
             dtoData = new DTOActiveProgramDataModel();
             ushort processId = 1;
             CmsError err = numericalControl.PROC_RSelectedProcess(ref processId);
+            if (err.IsError()) return err;
             ActiveProgramDataModel data = new ActiveProgramDataModel();
             err = numericalControl.FILES_WSetActiveProgram(processId, path, ref data);
             dtoData = new DTOActiveProgramDataModel
@@ -241,6 +242,7 @@ namespace Step.NC
         {
             List<QueueStatusModel> queues = new List<QueueStatusModel>();
             CmsError err = numericalControl.FILES_RQueueData(ref queues);
+            if (err.IsError()) return err;
             foreach (var queue in queues)
             {
                 if (!QueueController.QueueRunningIndexes.ContainsKey(queue.ProcessId))
@@ -262,6 +264,7 @@ namespace Step.NC
                                 if (QueueController.PartProgramQueue[queue.ProcessId].ElementAtOrDefault(QueueController.QueueRunningIndexes[queue.ProcessId] +
                                                                                                          1) != null)
                                     QueueController.QueueRunningIndexes[queue.ProcessId] += 1;
+                                else continue;
                                 // Get if part program or job
                                 if (SupportFunctions.IsValidJob(QueueController.PartProgramQueue[queue.ProcessId][QueueController.QueueRunningIndexes[queue.ProcessId]]
                                         .AbsolutePath)
@@ -317,15 +320,20 @@ namespace Step.NC
         public CmsError MoveQueueItems(int processId, int itemId, int newIndex, out List<DTOQueueModel> queue)
         {
             itemId--; // Remove one, because queues start at id = 1
+            queue = new List<DTOQueueModel>();
+            if (!QueueController.PartProgramQueue.ContainsKey(processId)) return Constants.INCORRECT_PARAMETERS_ERROR;
+            if (QueueController.PartProgramQueue[processId].ElementAtOrDefault(itemId) == null
+                || newIndex < 0 || newIndex >= QueueController.PartProgramQueue[processId].Count)
+                return Constants.INCORRECT_PARAMETERS_ERROR;
+            if (!QueueController.QueueRunningIndexes.ContainsKey(processId))
+                QueueController.QueueRunningIndexes.Add(processId, 0);
             int runningIdx = QueueController.QueueRunningIndexes[processId];
             if (itemId < QueueController.QueueRunningIndexes[processId] && newIndex >= QueueController.QueueRunningIndexes[processId])
                 QueueController.QueueRunningIndexes[processId] -= 1;
             if (newIndex <= QueueController.QueueRunningIndexes[processId] && itemId > QueueController.QueueRunningIndexes[processId])
                 QueueController.QueueRunningIndexes[processId] += 1;
-            queue = new List<DTOQueueModel>();
-            if (!QueueController.PartProgramQueue.ContainsKey(processId)) return Constants.INCORRECT_PARAMETERS_ERROR;
-            if (QueueController.PartProgramQueue[processId].ElementAtOrDefault(itemId) == null)
-                return Constants.INCORRECT_PARAMETERS_ERROR;
+            if (itemId == runningIdx)
+                QueueController.QueueRunningIndexes[processId] = newIndex;
             DTOQueueModel toMove = QueueController.PartProgramQueue[processId][itemId];
             QueueController.PartProgramQueue[processId].RemoveAt(itemId);
             QueueController.PartProgramQueue[processId].Insert(newIndex, toMove);
@@ -366,7 +374,10 @@ namespace Step.NC
                 DTOQueueModel toRemove = QueueController.PartProgramQueue[processId].FirstOrDefault(x => x.Id == id);
                 if (toRemove != null)
                 {
+                    int removedIdx = QueueController.PartProgramQueue[processId].IndexOf(toRemove);
                     QueueController.PartProgramQueue[processId].Remove(toRemove);
+                    if (QueueController.QueueRunningIndexes.ContainsKey(processId) && removedIdx < QueueController.QueueRunningIndexes[processId])
+                        QueueController.QueueRunningIndexes[processId] -= 1;
                     // Remove uploaded file
                     if (File.Exists(toRemove.AbsolutePath))
                         File.Delete(toRemove.AbsolutePath);

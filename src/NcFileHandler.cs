@@ -112,7 +112,7 @@ namespace Step.NC
         public CmsError LocalPartProgramFileInfo(string path, out InfoFile fileInfo)
         {
             FileInfo tmp = new FileInfo(path);
-            StreamReader file = new StreamReader(path);
+            using StreamReader file = new StreamReader(path);
 
             int counter = 0;
             string line;
@@ -120,7 +120,7 @@ namespace Step.NC
             {
                 Name = tmp.Name,
                 CreationDate = tmp.CreationTime,
-                LastModDate = tmp.LastAccessTime,
+                LastModDate = tmp.LastWriteTime,
                 AbsolutePath = path,
             };
             fileInfo.Content = new List<string>();
@@ -175,10 +175,14 @@ namespace Step.NC
             dtoData = new DTOActiveProgramDataModel();
 
             UInt16 id = 1; // SELECTED PROCESS
-            numericalControl.PROC_RSelectedProcess(ref id);
+            CmsError err = numericalControl.PROC_RSelectedProcess(ref id);
+            if (err.IsError())
+            {
+                return err;
+            }
 
             ActiveProgramDataModel tmp = new ActiveProgramDataModel();
-            CmsError err = numericalControl.FILES_WSetActiveProgram(id, path, ref tmp);
+            err = numericalControl.FILES_WSetActiveProgram(id, path, ref tmp);
 
             dtoData = new DTOActiveProgramDataModel
             {
@@ -258,7 +262,7 @@ namespace Step.NC
 
             SupportFunctions.UnpackJobAndReadMetadata(localPath + fileName, id);
 
-            return numericalControl.FILES_WUploadJobFilesAndActivate(id, @"C:\CMS\Active\TMP\pp\job\", "main.cnc");
+            return numericalControl.FILES_WUploadJobFilesAndActivate(id, @"C:\CMS\Active\TMP\pp\job\" + "\\" + id + "\\", "main.cnc");
         }
 
         public CmsError UploadPartProgramAndAddToQueue(string localPath, string fileName, int reps, out DTOQueueModel queueItem)
@@ -303,6 +307,10 @@ namespace Step.NC
         {
             List<QueueStatusModel> queueStatus = new List<QueueStatusModel>();
             CmsError err = numericalControl.FILES_RQueueData(ref queueStatus);
+            if (err.IsError())
+            {
+                return err;
+            }
 
             foreach (QueueStatusModel queueStatusModel in queueStatus)
             {
@@ -326,6 +334,10 @@ namespace Step.NC
                         if (QueueController.PartProgramQueue[queueStatusModel.ProcessId].ElementAtOrDefault(QueueController.QueueRunningIndexes[queueStatusModel.ProcessId] + 1) != null)
                         {
                             QueueController.QueueRunningIndexes[queueStatusModel.ProcessId] ++;
+                        }
+                        else
+                        {
+                            continue;
                         }
 
                         if (SupportFunctions.IsValidJob(QueueController.PartProgramQueue[queueStatusModel.ProcessId][QueueController.QueueRunningIndexes[queueStatusModel.ProcessId]].AbsolutePath))
@@ -385,6 +397,23 @@ namespace Step.NC
             // DataStructures are works with indexes at 0;
             itemId--;
 
+            queue = new List<DTOQueueModel>();
+            if (!QueueController.PartProgramQueue.ContainsKey(processId))
+            {
+                return Constants.INCORRECT_PARAMETERS_ERROR;
+            }
+
+            if(QueueController.PartProgramQueue[processId].ElementAtOrDefault(itemId) == null
+               || newIndex < 0 || newIndex >= QueueController.PartProgramQueue[processId].Count)
+            {
+                return Constants.INCORRECT_PARAMETERS_ERROR;
+            }
+            if (!QueueController.QueueRunningIndexes.ContainsKey(processId))
+            {
+                QueueController.QueueRunningIndexes.Add(processId, 0);
+            }
+
+            int runningIndex = QueueController.QueueRunningIndexes[processId];
             if(itemId < QueueController.QueueRunningIndexes[processId] && newIndex >= QueueController.QueueRunningIndexes[processId])
             {
                 QueueController.QueueRunningIndexes[processId] -= 1;
@@ -393,16 +422,9 @@ namespace Step.NC
             {
                 QueueController.QueueRunningIndexes[processId] += 1;
             }
-
-            queue = new List<DTOQueueModel>();
-            if (!QueueController.PartProgramQueue.ContainsKey(processId))
+            if (itemId == runningIndex)
             {
-                return Constants.INCORRECT_PARAMETERS_ERROR;
-            }
-
-            if(QueueController.PartProgramQueue[processId].ElementAtOrDefault(itemId) == null)
-            {
-                return Constants.INCORRECT_PARAMETERS_ERROR;
+                QueueController.QueueRunningIndexes[processId] = newIndex;
             }
             DTOQueueModel queueItem = QueueController.PartProgramQueue[processId][itemId];
             QueueController.PartProgramQueue[processId].RemoveAt(itemId);
@@ -459,7 +481,12 @@ namespace Step.NC
                 DTOQueueModel itemToRemove = QueueController.PartProgramQueue[processId].FirstOrDefault(x => x.Id == id);
                 if (itemToRemove != null)
                 {
+                    int removedIndex = QueueController.PartProgramQueue[processId].IndexOf(itemToRemove);
                     QueueController.PartProgramQueue[processId].Remove(itemToRemove);
+                    if (QueueController.QueueRunningIndexes.ContainsKey(processId) && removedIndex < QueueController.QueueRunningIndexes[processId])
+                    {
+                        QueueController.QueueRunningIndexes[processId] -= 1;
+                    }
                     if (File.Exists(itemToRemove.AbsolutePath))
                     {
                         File.Delete(itemToRemove.AbsolutePath);

@@ -272,6 +272,13 @@ namespace Step.Tests
             Assert.Equal(new[] { "G2 Z3" }, Active(1).IsoLines);
             Assert.False(adapter.GetActiveFileInfo("p.job", out DTOActiveImageAndNameDataModel file).IsError());
             Assert.Equal(JobImage, file.Image);
+
+            // The last item finished: nothing is loaded again.
+            Assert.False(adapter.DeactivateProgram(out _).IsError());
+            Nc.Queues[1].LoadNextProgram = true;
+            Assert.False(adapter.UpdateQueue().IsError());
+            Assert.Equal("3:p.job:0/1:STOPPED", Queue(1)[2]);
+            Assert.Null(Active(1).Path);
         }
 
         [Fact]
@@ -279,6 +286,7 @@ namespace Step.Tests
         {
             foreach (string name in new[] { "a.cnc", "b.cnc", "c.cnc" })
                 adapter.UploadPartProgramAndAddToQueue(dir, Local(name, "G0"), 1, out _);
+            Assert.False(adapter.MoveQueueItems(1, 1, 0, out _).IsError());
             Nc.Queues[1] = new QueueStatusModel { Status = QUEUE_STATUS.RUNNING, LoadNextProgram = true };
             adapter.UpdateQueue();
             Assert.Equal(new[] { "1:a.cnc:0/1:STOPPED", "2:b.cnc:1/1:RUNNING", "3:c.cnc:1/1:READY" }, Queue(1));
@@ -294,8 +302,12 @@ namespace Step.Tests
             adapter.UpdateQueue();
             Assert.Equal(new[] { "1:a.cnc:0/1:STOPPED", "2:b.cnc:1/1:RUNNING", "3:c.cnc:1/1:READY" }, Queue(1));
 
-            Assert.Equal(BadArgs, adapter.MoveQueueItems(1, 9, 3, out _).errorCode);
-            Assert.Equal(3, Queue(1).Count);
+            Assert.Equal(BadArgs, adapter.MoveQueueItems(1, 9, 0, out _).errorCode);
+            Assert.Equal(BadArgs, adapter.MoveQueueItems(1, 3, 3, out _).errorCode);
+            Nc.Queues[1].Status = QUEUE_STATUS.PAUSED;
+            Assert.False(adapter.MoveQueueItems(1, 2, 0, out _).IsError());
+            adapter.UpdateQueue();
+            Assert.Equal(new[] { "1:b.cnc:1/1:PAUSED", "2:a.cnc:0/1:STOPPED", "3:c.cnc:1/1:READY" }, Queue(1));
         }
 
         [Fact]
@@ -317,6 +329,13 @@ namespace Step.Tests
             Assert.False(File.Exists(dir + "b.cnc"));
             Assert.Equal(new[] { "1:a.cnc:1/1:RUNNING", "2:c.cnc:5/5:READY" }, Queue(1));
             Assert.Equal(new[] { "1:a.cnc:1/1", "2:c.cnc:5/5" }, StoredQueue(1));
+
+            Nc.Queues[1].LoadNextProgram = true;
+            adapter.UpdateQueue();
+            Nc.Queues[1].Status = QUEUE_STATUS.PAUSED;
+            Assert.False(adapter.RemoveFromQueue(1, 1).IsError());
+            adapter.UpdateQueue();
+            Assert.Equal(new[] { "1:c.cnc:5/5:PAUSED" }, Queue(1));
         }
     }
 }
