@@ -35,11 +35,15 @@ namespace Step.NC
 
 				foreach (DbNcToolModel tool in tools)
 				{
-					// If reading offsets fails for one tool the loop goes on; only the error of
-					// the last tool is returned.
+					// If reading offsets fails for one tool the loop goes on; the last error
+					// is returned.
 					DTONcToolModel data = (DTONcToolModel)tool;
 					if (readOffsets)
-						err = GetToolOffsets(tool, ref data);  //Load the offsets
+					{
+						CmsError offsetErr = GetToolOffsets(tool, ref data);  //Load the offsets
+						if (offsetErr.IsError())
+							err = offsetErr;
+					}
 
 					dtoTools.Add(data);
 				}
@@ -112,10 +116,8 @@ namespace Step.NC
 						return err;
 					DbTool.OffsetId1 = DbTool.ToolId;
 				}
-				// Any error from reading offsets is ignored here and the tool is returned anyway.
-				GetToolOffsets(DbTool, ref dtoTool); // This returns the same tool as DbTool plus 0,1 or more offsets.
-
-				return DataStructures.NO_ERROR;
+				// An error from reading offsets is returned, with the tool already stored.
+				return GetToolOffsets(DbTool, ref dtoTool); // This returns the same tool as DbTool plus 0,1 or more offsets.
 			}
 		}
 		/// <summary>
@@ -179,11 +181,10 @@ namespace Step.NC
 						}
 					}
 
-					// err here holds the result of the tool send; the method still returns
-					// NO_ERROR even when this rolled everything back.
+					// err here holds the result of the tool send, which is returned.
 					ManageErrorAndTransaction(err, transaction, ncStartIsActive);
 
-					return DataStructures.NO_ERROR;
+					return err;
 				}
 			}
 		}
@@ -194,9 +195,10 @@ namespace Step.NC
 		/// <returns>CMS_CORE_Library.Models.CmsError - CMS Error list</returns>
 		public CmsError UpdateNcTools(NcToolManagerController toolsManager = null)
 		{
-			// A controller created here is not disposed by this method.
+			// A controller created here is disposed once the tools are sent.
 			if (toolsManager == null)
-				toolsManager = new NcToolManagerController();
+				using (toolsManager = new NcToolManagerController())
+					return UpdateNcTools(toolsManager);
 
 			// Same filter as in UpdateNcFamily: only tools in shanks that sit in a magazine are
 			// sent.
@@ -259,7 +261,7 @@ namespace Step.NC
 					}
 
 					ManageErrorAndTransaction(err, transaction, ncStartIsActive);
-					return DataStructures.NO_ERROR;
+					return err;
 				}
 			}
 		}
@@ -320,6 +322,11 @@ namespace Step.NC
 							}
 							// 2. Send tool data
 							err = UpdateNcTools(toolsManager);
+							// 3. Send shank and family data
+							if (!err.IsError())
+								err = UpdateNcShanks(toolsManager);
+							if (!err.IsError())
+								err = UpdateNcFamily(toolsManager);
 						}
 					}
 
@@ -345,10 +352,10 @@ namespace Step.NC
 					bool ncStartIsActive = false;
 					CmsError err = DataStructures.NO_ERROR;
 
+					bool wasInMagazine = toolsManager.FindShankWithTools(shankId)?.MagazineId != null;
 					shank = (DTONcShankModel)toolsManager.UpdateShank(shankId, dtoShank);
-					// The magazine check uses the shank state after the update, so a shank moved
-					// out of a magazine is not sent.
-					if (shank.MagazineId != null)
+					// A shank in a magazine before or after the update is sent.
+					if (shank.MagazineId != null || wasInMagazine)
 					{
 						ncStartIsActive = true;
 						// 1. Lock tools data+
@@ -655,7 +662,7 @@ namespace Step.NC
 							}
 							if (!ServerConfig.ToolManagerConfig.OffsetOpt)
 							{
-								if ((int?)x.OffsetId1 != x.Id && x.OffsetId2 != null && x.OffsetId3 != null)
+								if ((int?)x.OffsetId1 != x.Id || (x.OffsetId2 != null && x.OffsetId3 != null))
 									return true;
 							}
 							return false;
@@ -893,10 +900,10 @@ namespace Step.NC
 							if (!(mag.Type == DataStructures.NC_MAGAZINE_TYPE.STRAIGHT && tool.Shank.PositionId == 1))
 							{
 								// Example: neighbour at 5 with LeftSize 2 reaches down to 4.0; a
-								// new shank at 3 with l 3 reaches up to 4.5, so 4.0 < 4.5 and the
+								// new shank at 3 with r 3 reaches up to 4.5, so 4.0 < 4.5 and the
 								// position is refused.
 								double check = min - tool.Family.LeftSize / 2.0;  //Far extreme
-								double place = positionId + l / 2.0; // My near extreme
+								double place = positionId + r / 2.0; // My near extreme
 								if (check < place)
 								{
 									return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;
@@ -913,10 +920,10 @@ namespace Step.NC
 							if (!(mag.Type == DataStructures.NC_MAGAZINE_TYPE.STRAIGHT && tool.Shank.PositionId == mag.MaxPositions))
 							{
 								// Example: neighbour at 3 with RightSize 2 reaches up to 4.0; a
-								// new shank at 5 with r 1 reaches down to 4.5, so 4.0 < 4.5 and it
+								// new shank at 5 with l 1 reaches down to 4.5, so 4.0 < 4.5 and it
 								// fits.
 								double check = max + tool.Family.RightSize / 2.0;  //Far extreme
-								double place = positionId - r / 2.0; // My near extreme
+								double place = positionId - l / 2.0; // My near extreme
 								if (check > place)
 								{
 									return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;

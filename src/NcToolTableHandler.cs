@@ -24,9 +24,8 @@ namespace Step.NC
         /// <returns>Cms Error</returns>
         public CmsError GetToolsData(out List<DTONcToolModel> dtoTools)
         {
-            // The error of each tool's read overwrites the previous one, so the returned value
-            // holds only the last tool's result. A tool whose offsets failed to read is still
-            // added to the list.
+            // The error of a failed tool read is kept, so the returned value holds the last
+            // error. A tool whose offsets failed to read is still added to the list.
             dtoTools = new List<DTONcToolModel>();
             CmsError err = DataStructures.NO_ERROR;
             using (NcToolManagerController dbController = new NcToolManagerController())
@@ -35,7 +34,11 @@ namespace Step.NC
                 foreach (DbNcToolModel tool in tools)
                 {
                     DTONcToolModel dtoTool = (DTONcToolModel)tool;
-                    err = GetToolData(tool, ref dtoTool);
+                    CmsError toolErr = GetToolData(tool, ref dtoTool);
+                    if (toolErr.IsError())
+                    {
+                        err = toolErr;
+                    }
                     dtoTools.Add(dtoTool);
                 };
                 return err;
@@ -119,8 +122,7 @@ namespace Step.NC
                     }
                     dbTool.OffsetId1 = dbTool.ToolId;
                 }
-                GetToolData(dbTool, ref dtoTool);
-                return DataStructures.NO_ERROR;
+                return GetToolData(dbTool, ref dtoTool);
             }
         }
         /// <summary>
@@ -187,7 +189,7 @@ namespace Step.NC
                     }
                 }
                 ManageErrorAndTransaction(err, transaction, ncStartIsActive);
-                return DataStructures.NO_ERROR;
+                return err;
             }
         }
         /// <summary>
@@ -196,11 +198,14 @@ namespace Step.NC
         /// <returns>CmsError</returns>
         public CmsError UpdateNcTools(NcToolManagerController toolsManager = null)
         {
-            // When no controller is passed, a new one is created here and is not disposed by this
-            // method.
+            // When no controller is passed, a new one is created here and is disposed once the
+            // tools are sent.
             if (toolsManager == null)
             {
-                toolsManager = new NcToolManagerController();
+                using (toolsManager = new NcToolManagerController())
+                {
+                    return UpdateNcTools(toolsManager);
+                }
             }
             List<NcShankModel> shanks = toolsManager.FindShanks().Where(x => x.MagazineId != null)
                                                   .Select(x => (NcShankModel)x).ToList();
@@ -256,7 +261,7 @@ namespace Step.NC
                     }
                 }
                 ManageErrorAndTransaction(err, transaction, ncEditIsActive);
-                return DataStructures.NO_ERROR;
+                return err;
             }
         }
         /// <summary>
@@ -311,6 +316,14 @@ namespace Step.NC
                             return err;
                         }
                         err = UpdateNcTools(dbController);
+                        if (!err.IsError())
+                        {
+                            err = UpdateNcShanks(dbController);
+                        }
+                        if (!err.IsError())
+                        {
+                            err = UpdateNcFamily(dbController);
+                        }
                     }
                 }
                 ManageErrorAndTransaction(err, transaction, ncEditIsActive);
@@ -333,9 +346,10 @@ namespace Step.NC
                 var ncEditIsActive = false;
                 CmsError err = DataStructures.NO_ERROR;
                 //update shank info
+                bool wasInMagazine = dbController.FindShankWithTools(shankId)?.MagazineId != null;
                 shank = (DTONcShankModel)dbController.UpdateShank(shankId, dtoShank);
-                //if shank is loaded in a magazine
-                if (shank.MagazineId != null)
+                //if shank is or was loaded in a magazine
+                if (shank.MagazineId != null || wasInMagazine)
                 {
                     ncEditIsActive = true;
                     //start editing nc shanks table
@@ -632,17 +646,17 @@ namespace Step.NC
                 {
                     // A tool breaks the options when family management is off and its family id
                     // differs from its id, or when shank management is off and its shank id
-                    // differs from its id. It also breaks them when offset management is off, its
-                    // first offset id differs from its id, and both other offset ids are set.
+                    // differs from its id. It also breaks them when offset management is off and its
+                    // first offset id differs from its id, or both other offset ids are set.
                     optAreNotConsistent = tools.Exists(x =>
                                                        !(Config.ServerConfig.ToolManagerConfig.FamilyOpt
                                                         || x.FamilyId == x.Id) ||
                                                        (!Config.ServerConfig.ToolManagerConfig.ShankOpt &&
                                                         x.ShankId != x.Id) ||
                                                        (!Config.ServerConfig.ToolManagerConfig.OffsetOpt &&
-                                                        x.OffsetId1 != x.Id &&
+                                                        (x.OffsetId1 != x.Id ||
                                                         x.OffsetId2 != null &&
-                                                        x.OffsetId3 != null));
+                                                        x.OffsetId3 != null)));
                 }
 
                 if (optAreNotConsistent)
@@ -864,7 +878,7 @@ namespace Step.NC
                                 //if the leftmost end of the tool in analysis is overlapped with the rightmost end
                                 //of the shank to be loaded in the magazine
                                 if ((leftPosition - toolInMagazine.Family.LeftSize / 2.0) <
-                                    (positionId + shankOccupiedLeft / 2.0))
+                                    (positionId + shankOccupiedRight / 2.0))
                                 {
                                     return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;
                                 }
@@ -881,7 +895,7 @@ namespace Step.NC
                                 //if the rightmost end of the tool in analysis is overlapped with the leftmost end
                                 //of the shank to be loaded in the magazine
                                 if ((rightPosition + toolInMagazine.Family.RightSize / 2.0) >
-                                     (positionId - shankOccupiedRight / 2.0))
+                                     (positionId - shankOccupiedLeft / 2.0))
                                 {
                                     return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;
                                 }

@@ -89,7 +89,7 @@ namespace Step.Tests
             opt.FamilyOpt = opt.ShankOpt = opt.OffsetOpt = false;
             Ok(adapter.SetupNcToolManager());
 
-            Save(new DbNcToolModel { ToolId = 2, FamilyId = 3, ShankId = 4, OffsetId1 = 5, OffsetId2 = 6, OffsetId3 = 7 });
+            Save(new DbNcToolModel { ToolId = 2, FamilyId = 3, ShankId = 4, OffsetId1 = 5 });
             Nc.MagazineBlocks.Add(1);
             Fails(OPTION_NOT_CONSISTENT_ERROR, adapter.SetupNcToolManager());
             opt.FamilyOpt = true;
@@ -178,6 +178,9 @@ namespace Step.Tests
             Assert.Null(Shank(1));
             Assert.Null(Tool(1).ShankId);
             Assert.Equal(4, Nc.NcShanks.Single().ShankId);
+            // moved out of the magazine
+            Ok(adapter.UpdateShank(4, new DTONewNcShankModel(), out _));
+            Assert.Empty(Nc.NcShanks);
         }
 
         [Fact]
@@ -226,6 +229,8 @@ namespace Step.Tests
             Assert.Null(Family(3));
             Assert.Null(Shank(3));
             Assert.Equal(1, Nc.NcTools.Single().ToolId);
+            Assert.Equal(1, Nc.NcShanks.Single().ShankId);
+            Assert.Equal(1, Nc.NcFamilies.Single().FamilyId);
 
             Ok(adapter.DeleteNcFamily(1));
             Assert.Null(Shank(1));
@@ -298,12 +303,14 @@ namespace Step.Tests
             {
                 // the link drops after the families were sent, before the tools
                 dropper.Drop = () => Nc.EditingData && Nc.NcFamilies != held;
-                adapter.UpdateTool(1, new DTONewNcToolModel { Name = "t1b", FamilyId = 1, ShankId = 1, OffsetId1 = 1 }, out _, null);
+                Fails(NOT_CONNECTED_ERROR, adapter.UpdateTool(1, new DTONewNcToolModel { Name = "t1b", FamilyId = 1, ShankId = 1, OffsetId1 = 1 }, out _, null));
                 Assert.Equal("t1", Tool(1).Name);
                 Assert.Equal("held", Nc.NcFamilies.Single().Name);
                 Assert.False(Nc.EditingData);
 
                 dropper.Drop = () => Nc.EditingData;
+                Fails(NOT_CONNECTED_ERROR, adapter.UpdateToolOffsetId(1, 2, 3, out _));
+                Assert.Null(Tool(1).OffsetId2);
                 Fails(NOT_CONNECTED_ERROR, adapter.UpdateFamily(1, new DTONewNcFamilyModel { Name = "big" }, out _));
                 Fails(NOT_CONNECTED_ERROR, adapter.DeleteNcFamily(1));
                 Fails(NOT_CONNECTED_ERROR, adapter.UpdateMagazinePosition(new DbNcMagazinePositionModel { MagazineId = 1, PositionId = 1 },

@@ -153,9 +153,9 @@ namespace Step.Database.Controllers
             return new DTONcShankModel { ShankId = 0 };
         }
 
-        // The largest right and left sizes among the families of the shank's tools, in this order
+        // The largest left and right sizes among the families of the shank's tools, in this order
         // (the right size faces the higher magazine positions). 0 for an empty or unknown shank.
-        public void GetShankMaxSpaceOccupied(int shankId, out int rightSize, out int leftSize)
+        public void GetShankMaxSpaceOccupied(int shankId, out int leftSize, out int rightSize)
         {
             List<DbNcFamilyModel> families = dbCtx.Tools.Include(x => x.Family)
                 .Where(x => x.ShankId == shankId && x.Family != null).ToList().Select(x => x.Family).ToList();
