@@ -263,9 +263,9 @@ namespace Step.NC
 
             for (ushort i = 1; i <= processesNumber; i++)
             {
-                // Per-process alarm read errors are ignored. The list is passed back in, so if a
-                // read leaves it unchanged, the previous process's alarms are added again.
-                numericalControl.PROC_RActiveAlarms(i, ref alarmsModel);
+                result = numericalControl.PROC_RActiveAlarms(i, ref alarmsModel);
+                if (result.IsError())
+                    return result;
                 foreach (var alarmModel in alarmsModel)
                 {
                     alarms.ProcessAlarms.Add(new ProcessAlarmModel()
@@ -366,11 +366,11 @@ namespace Step.NC
                     processesData.CanLoadProgram = processData.CanLoadProgram;
                 }
 
-                // Once one process is running or paused, the rest are not queried. The status
-                // read's error is not checked.
+                // Once one process is running or paused, the rest are not queried.
                 if (!processesData.IsRunning)
                 {
                     result = numericalControl.PROC_RStatus(i, ref processStatus);
+                    if (result.IsError()) return result;
                     if (processStatus == PROC_STATUS.Running || processStatus == PROC_STATUS.Pause)
                         processesData.IsRunning = true;
                     else
@@ -481,9 +481,8 @@ namespace Step.NC
                     switch (currMaintenance.Type)
                     {
                         case Constants.MAINTENANCE_TYPE.TIME:
-                            // Find returns null when no PLC counter has this CounterId. The next
-                            // line then dereferences it.
-                            counter = counters.Find(x => x.Id == currMaintenance.CounterId);
+                            // A CounterId with no PLC counter reads as a counter of 0.
+                            counter = counters.Find(x => x.Id == currMaintenance.CounterId) ?? new CounterModel();
                             // Value is unsigned while counterValueAtLastMaintenance is int. The
                             // mix is computed in a wider signed type, so a smaller current counter
                             // gives a negative result rather than wrapping.
@@ -584,7 +583,7 @@ namespace Step.NC
                         LastPerformedDate = performedMaintenance?.Date,
                         Type = currMaintenance.Type.ToString(),
                         UnitOfMeasure = currMaintenance.UnitOfMeasure.ToString(),
-                        PercentageOfCompletion = (completionPercentage >= 0 && completionPercentage < 100) ? Convert.ToInt32(completionPercentage) : 100,
+                        PercentageOfCompletion = (completionPercentage < 100) ? Convert.ToInt32(Math.Max(completionPercentage, 0)) : 100,
                         MissingDays = timeOfCompletion,
                         PlcCounter = plcCounter,
                         OriginalPlcCounter = counter.Value,
@@ -619,7 +618,7 @@ namespace Step.NC
                     {
                         case Constants.MAINTENANCE_TYPE.TIME:
                             {
-                                CounterModel counter = counters.Find(x => x.Id == currMaintenance.CounterId);
+                                CounterModel counter = counters.Find(x => x.Id == currMaintenance.CounterId) ?? new CounterModel();
                                 int counterValueAtLastMaintenance = 0;
                                 if (performedMaintenance != null)
                                     counterValueAtLastMaintenance = performedMaintenance.CounterValue;
@@ -715,9 +714,8 @@ namespace Step.NC
                 {
                     foreach (var subkey in softKey.SubKeys)
                     {
-                        // Find gives null when a configured key has no PLC entry. The Active
-                        // access then throws.
-                        var readOpt = softKeysModel.Find(x => x.Id == subkey.PlcId);
+                        // A configured key with no PLC entry reads as inactive, with no value.
+                        var readOpt = softKeysModel.Find(x => x.Id == subkey.PlcId) ?? new SoftKeysModel();
                         softKeys.Add(new DTOUserSoftKeyModel()
                         {
                             Id = subkey.Id,
@@ -738,7 +736,7 @@ namespace Step.NC
                 }
                 else
                 {
-                    var readOpt = softKeysModel.Find(x => x.Id == softKey.PlcId);
+                    var readOpt = softKeysModel.Find(x => x.Id == softKey.PlcId) ?? new SoftKeysModel();
                     softKeys.Add(new DTOUserSoftKeyModel()
                     {
                         Id = softKey.Id,
@@ -765,7 +763,7 @@ namespace Step.NC
             {
                 // NC keys are matched on the configured Id itself, not on a PLC id as with user
                 // keys.
-                var readOpt = softKeysModel.Find(x => x.Id == softKey.Id);
+                var readOpt = softKeysModel.Find(x => x.Id == softKey.Id) ?? new SoftKeysModel();
 
                 ncSoftKeys.Add(new DTONcSoftKeyModel()
                 {

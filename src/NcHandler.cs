@@ -275,7 +275,9 @@ namespace Step.NC
             {
                 // ncAlarms is passed by ref and refilled for each process, so each inner loop sees
                 // only that process's alarms.
-                numericalControl.PROC_RActiveAlarms(i, ref ncAlarms);
+                error = numericalControl.PROC_RActiveAlarms(i, ref ncAlarms);
+                if (error.errorCode != 0)
+                    return error;
                 foreach(var alarm in ncAlarms) {
                     alarms.ProcessAlarms.Add(new ProcessAlarmModel
                     {
@@ -388,6 +390,8 @@ namespace Step.NC
                 if (!processesData.IsRunning)
                 {
                     error = numericalControl.PROC_RStatus(i, ref processStatus);
+                    if (error.IsError())
+                        return error;
                     if (processStatus == PROC_STATUS.RUNNING || processStatus == PROC_STATUS.READY)
                         processesData.IsRunning = true;
                     else
@@ -519,7 +523,7 @@ namespace Step.NC
                     switch (currMaintenance.Type)
                     {
                         case MAINTENANCE_TYPE.COUNTER:
-                            currPlcCounter = counters.Find(x => x.Id == currMaintenance.CounterId);
+                            currPlcCounter = counters.Find(x => x.Id == currMaintenance.CounterId) ?? new CounterModel();
 
                             // The counter value is divided by 60 and truncated to an int. For
                             // example, 7260 becomes 121. It is then compared in the same unit as
@@ -617,7 +621,7 @@ namespace Step.NC
                         LastPerformedDate = currPerformedMaintenance?.Date,
                         Type = currMaintenance.Type.ToString(),
                         UnitOfMeasure = currMaintenance.UnitOfMeasure.ToString(),
-                        PercentageOfCompletion = ((currMaintenancePercentageOfCompletion >= 0 && currMaintenancePercentageOfCompletion < 100) ? Convert.ToInt32(currMaintenancePercentageOfCompletion) : 100),
+                        PercentageOfCompletion = ((currMaintenancePercentageOfCompletion < 100) ? Convert.ToInt32(Math.Max(currMaintenancePercentageOfCompletion, 0)) : 100),
                         MissingDays = currMaintenanceMissingDays,
                         PlcCounter = currPlcCounter.Value,
                         CreatedByTaldaren = currMaintenance.UserId == null,
@@ -656,7 +660,7 @@ namespace Step.NC
                     switch (currMaintenance.Type)
                     {
                         case MAINTENANCE_TYPE.COUNTER:
-                            var currPlcCounter = counters.Find(x => x.Id == currMaintenance.CounterId);
+                            var currPlcCounter = counters.Find(x => x.Id == currMaintenance.CounterId) ?? new CounterModel();
 
                             int workingCounterTime = 0;
                             if (currPerformedMaintenance != null)
@@ -768,7 +772,7 @@ namespace Step.NC
                 {
                     foreach (SubKeysModel subkey in softKey.SubKeys)
                     {
-                        SoftKeysModel plcSubKey = plcSoftKeys.Find(x => x.Id == subkey.PlcId);
+                        SoftKeysModel plcSubKey = plcSoftKeys.Find(x => x.Id == subkey.PlcId) ?? new SoftKeysModel();
                         softKeys.Add(new DTOUserSoftKeyModel
                         {
                             Id = subkey.Id,
@@ -786,7 +790,7 @@ namespace Step.NC
                 }
                 else
                 {
-                    SoftKeysModel plcsoftKey = plcSoftKeys.Find(x => x.Id == softKey.PlcId);
+                    SoftKeysModel plcsoftKey = plcSoftKeys.Find(x => x.Id == softKey.PlcId) ?? new SoftKeysModel();
                     softKeys.Add(new DTOUserSoftKeyModel
                     {
                         Id = softKey.Id,
@@ -821,7 +825,7 @@ namespace Step.NC
             {
                 // Nc soft keys are matched to PLC keys by the same Id, unlike user keys, which use
                 // PlcId.
-                SoftKeysModel plcsoftKey = plcSoftKeys.Find(x => x.Id == softKey.Id);
+                SoftKeysModel plcsoftKey = plcSoftKeys.Find(x => x.Id == softKey.Id) ?? new SoftKeysModel();
                 ncSoftKeys.Add(new DTONcSoftKeyModel
                 {
                     Id = softKey.Id,

@@ -70,6 +70,9 @@ namespace Step.Tests
                 Maintenance(3, FREQ, 1, DAYS, now.AddHours(-23), now),
                 new DbPerformedMaintenanceModel { PerformedMaintenanceId = 1, MaintenanceId = 1, CounterValue = 200, Date = now.AddDays(-1) },
                 new DbPerformedMaintenanceModel { PerformedMaintenanceId = 2, MaintenanceId = 2, Date = now.AddDays(-5) });
+            var noCounter = Maintenance(4, TIME, 2, HOURS, now.AddDays(-30), now);
+            noCounter.CounterId = 9;
+            Save(noCounter);
 
             Assert.False(adapter.GetExpiredMaintenances(out var expired).IsError());
 
@@ -100,6 +103,14 @@ namespace Step.Tests
             Assert.Equal(new[] { 21, 22 }, nc.Select(x => x.Value));
             Assert.True(Nc.UserSoftKeys[2].Active);
             Assert.False(Nc.NcSoftKeys[0].Active);
+
+            // configured keys missing from the PLC read as inactive
+            Nc.UserSoftKeys.RemoveAll(x => x.Id == 2 || x.Id == 4);
+            Nc.NcSoftKeys.RemoveAll(x => x.Id == 2);
+            Assert.False(adapter.GetUserSoftKeys(out user).IsError());
+            Assert.False(adapter.GetNcSoftKeys(out nc).IsError());
+            Assert.Equal(new[] { 0, 13, 0, 0 }, user.Select(x => x.Value));
+            Assert.Equal(new[] { 21, 0 }, nc.Select(x => x.Value));
         }
 
         [Fact]

@@ -311,10 +311,11 @@ namespace Step.Tests
             // 7,325 s is 122 whole minutes; 18,000 s is 300.
             Nc.Counters.AddRange(new[] { new CounterModel { Id = 3, Value = 7325 }, new CounterModel { Id = 4, Value = 18000 } });
             Save(Task(1, TIME, counterId: 3, interval: 4), Task(2, TIME, counterId: 3, interval: 4), Task(3, TIME, counterId: 4, interval: 4),
-                Performed(1, 2, now, counterMinutes: 2));
+                Performed(1, 2, now, counterMinutes: 2), Task(4, TIME, counterId: 9, interval: 4));
 
             var list = ListFor(1);
             Assert.Equal((51, TimeSpan.FromMinutes(118), 3u, 7325u), (list[0].PercentageOfCompletion, list[0].MissingDays, list[0].PlcCounter, list[0].OriginalPlcCounter));
+            Assert.Equal((0, TimeSpan.FromMinutes(240), 0u, 0u), (list[3].PercentageOfCompletion, list[3].MissingDays, list[3].PlcCounter, list[3].OriginalPlcCounter));
             Assert.Equal((50, TimeSpan.FromMinutes(120)), (list[1].PercentageOfCompletion, list[1].MissingDays));
             Assert.Equal((100, TimeSpan.FromMinutes(-60), 5u, 18000u), (list[2].PercentageOfCompletion, list[2].MissingDays, list[2].PlcCounter, list[2].OriginalPlcCounter));
         }
