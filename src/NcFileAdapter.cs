@@ -114,7 +114,7 @@ namespace Step.NC
                 string testImagePath = "C:\\CMS\\Active\\TMP\\pp_img\\" + "/" + fileInfo.Name + validImage;
                 if (File.Exists(testImagePath))
                 {
-                    fileInfo.PreviewBase64 = "data:image/" + validImage + ";base64," + Convert.ToBase64String(File.ReadAllBytes(testImagePath));
+                    fileInfo.PreviewBase64 = "data:image/" + validImage.TrimStart('.') + ";base64," + Convert.ToBase64String(File.ReadAllBytes(testImagePath));
                     break;
                 }
             }

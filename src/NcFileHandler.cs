@@ -137,7 +137,7 @@ namespace Step.NC
                 string imageFilePath = @"C:\CMS\Active\TMP\pp_img\" + "/" + fileInfo.Name + extension;
                 if (File.Exists(imageFilePath))
                 {
-                    fileInfo.PreviewBase64 = @"data:image/" + extension + ";base64," + Convert.ToBase64String(File.ReadAllBytes(imageFilePath)); ;
+                    fileInfo.PreviewBase64 = @"data:image/" + extension.TrimStart('.') + ";base64," + Convert.ToBase64String(File.ReadAllBytes(imageFilePath)); ;
                     break;
                 }
             }

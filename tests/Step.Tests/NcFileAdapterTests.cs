@@ -120,7 +120,7 @@ namespace Step.Tests
             Assert.Equal("c.cnc", local.Name);
             Assert.Equal(dir + "c.cnc", local.AbsolutePath);
             Assert.Equal(Enumerable.Range(1, 10).Select(i => "N" + i), local.Content);
-            Assert.EndsWith(";base64,AQID", local.PreviewBase64);
+            Assert.Equal("data:image/png;base64,AQID", local.PreviewBase64);
         }
 
         [Fact]
