@@ -902,7 +902,7 @@ namespace Step.NC
 								// Example: neighbour at 5 with LeftSize 2 reaches down to 4.0; a
 								// new shank at 3 with r 3 reaches up to 4.5, so 4.0 < 4.5 and the
 								// position is refused.
-								double check = min - tool.Family.LeftSize / 2.0;  //Far extreme
+								double check = min - (tool.Family?.LeftSize ?? 0) / 2.0;  //Far extreme
 								double place = positionId + r / 2.0; // My near extreme
 								if (check < place)
 								{
@@ -922,7 +922,7 @@ namespace Step.NC
 								// Example: neighbour at 3 with RightSize 2 reaches up to 4.0; a
 								// new shank at 5 with l 1 reaches down to 4.5, so 4.0 < 4.5 and it
 								// fits.
-								double check = max + tool.Family.RightSize / 2.0;  //Far extreme
+								double check = max + (tool.Family?.RightSize ?? 0) / 2.0;  //Far extreme
 								double place = positionId - l / 2.0; // My near extreme
 								if (check > place)
 								{

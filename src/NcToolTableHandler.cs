@@ -877,7 +877,7 @@ namespace Step.NC
                             {
                                 //if the leftmost end of the tool in analysis is overlapped with the rightmost end
                                 //of the shank to be loaded in the magazine
-                                if ((leftPosition - toolInMagazine.Family.LeftSize / 2.0) <
+                                if ((leftPosition - (toolInMagazine.Family?.LeftSize ?? 0) / 2.0) <
                                     (positionId + shankOccupiedRight / 2.0))
                                 {
                                     return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;
@@ -894,7 +894,7 @@ namespace Step.NC
                             {
                                 //if the rightmost end of the tool in analysis is overlapped with the leftmost end
                                 //of the shank to be loaded in the magazine
-                                if ((rightPosition + toolInMagazine.Family.RightSize / 2.0) >
+                                if ((rightPosition + (toolInMagazine.Family?.RightSize ?? 0) / 2.0) >
                                      (positionId - shankOccupiedLeft / 2.0))
                                 {
                                     return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;

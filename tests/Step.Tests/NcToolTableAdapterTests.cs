@@ -203,6 +203,8 @@ namespace Step.Tests
             Assert.Null(Tool(1).FamilyId);
             Assert.NotNull(Shank(1));
             Assert.Empty(Nc.NcFamilies);
+            // tool 1, still at 5, has no family now
+            Ok(adapter.CheckIfShankCanFit(1, 7, Shank(2)));
         }
 
         [Fact]
