@@ -40,7 +40,6 @@ namespace Step.NC
             // link.
             if (ServerConfig.NcConfig.NcVendor != "SIEMENS")
                 numericalControl.NC_Disconnect();
-            return;
         }
 
         public void Disconnect()
@@ -184,11 +183,11 @@ namespace Step.NC
                 return result;
             genericData.DateTime = actualDateTime;
 
-            CultureInfo tmp = new CultureInfo("en");
-            result = numericalControl.NC_RLanguage(ref tmp);
+            CultureInfo language = new CultureInfo("en");
+            result = numericalControl.NC_RLanguage(ref language);
             if (result.errorCode != 0)
                 return result;
-            genericData.Language = tmp.TwoLetterISOLanguageName;
+            genericData.Language = language.TwoLetterISOLanguageName;
 
             string str = "";
             result = numericalControl.NC_RSerialNumber(ref str);
@@ -221,7 +220,7 @@ namespace Step.NC
 
             // Throws FormatException if the configured installation date matches none of the
             // accepted formats.
-            genericData.InstallationDate = DateTime.ParseExact(ServerConfig.NcConfig.InstallationDate, Constants.DATE_FORMATS, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal);
+            genericData.InstallationDate = DateTime.ParseExact(ServerConfig.NcConfig.InstallationDate, Constants.DATE_FORMATS, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
 
             genericData.PlcVersion = "1.0.0";
 
@@ -390,8 +389,8 @@ namespace Step.NC
             result = numericalControl.PROC_RSelectedProcessData(processesData.SelectedProcess, ref processSelectedData);
             if (result.IsError()) return result;
 
-            var unit_meas = "mm";
-            result = numericalControl.NC_RUnitOfMeasure(ref unit_meas);
+            var unitOfMeasure = "mm";
+            result = numericalControl.NC_RUnitOfMeasure(ref unitOfMeasure);
             if (result.IsError()) return result;
 
             processesData.QueueStatus = processQueue.Status;
@@ -402,7 +401,7 @@ namespace Step.NC
             processesData.RapidOverride = processSelectedData.RapidOverride;
             processesData.WorkOverride = processSelectedData.WorkOverride;
             processesData.offsetData = processSelectedData.OffsetData;
-            processesData.UnitMeasure = unit_meas;
+            processesData.UnitMeasure = unitOfMeasure;
             processesData.FeedOverride = processSelectedData.FeedOverride;
 
             return result;
@@ -427,28 +426,25 @@ namespace Step.NC
         public CmsError GetMainenancesCounter(out List<CounterModel> counters)
         {
             counters = new List<CounterModel>();
-            CmsError result = numericalControl.PLC_RMachineCounters(ref counters);
-            return result;
+            return numericalControl.PLC_RMachineCounters(ref counters);
         }
 
         public CmsError GetMaintenanceDataById(int maintenanceId, int userId, out DTOMaintenanceModel dTOMaintenance)
         {
             dTOMaintenance = null;
-            {
-                CmsError result;
-                List<DTOMaintenanceModel> maintenances;
-                // The full list is computed, including a database permission lookup per task, just
-                // to pick one entry.
-                result = GetMaintenancesWithPermissions(out maintenances, userId);
-                if (result.IsError())
-                    return result;
-
-                // Yields null when the id is not in the list, while the result still reports no
-                // error.
-                dTOMaintenance = maintenances.Where(x => x.Id == maintenanceId).FirstOrDefault();
-
+            CmsError result;
+            List<DTOMaintenanceModel> maintenances;
+            // The full list is computed, including a database permission lookup per task, just
+            // to pick one entry.
+            result = GetMaintenancesWithPermissions(out maintenances, userId);
+            if (result.IsError())
                 return result;
-            }
+
+            // Yields null when the id is not in the list, while the result still reports no
+            // error.
+            dTOMaintenance = maintenances.Where(x => x.Id == maintenanceId).FirstOrDefault();
+
+            return result;
         }
 
         public CmsError GetMaintenancesWithPermissions(out List<DTOMaintenanceModel> dtoMaintenancesModel, int userId)
@@ -472,8 +468,8 @@ namespace Step.NC
                 TimeSpan timeOfCompletion = new TimeSpan();
                 CounterModel counter = new CounterModel();
                 uint plcCounter = 0;
-                bool hasRightPermission = false;
-                bool hasLeftPermission = false;
+                bool canEdit = false;
+                bool canPerform = false;
 
                 foreach (var currMaintenance in maintenances)
                 {
@@ -522,27 +518,27 @@ namespace Step.NC
                                 // passed. Example: created 10 days ago with a 20-day span gives
                                 // 50%. A Deadline equal to CreationDate divides by zero minutes,
                                 // which yields infinity or NaN, not an exception.
-                                completionPercentage = (((TimeSpan)(DateTime.Now - currMaintenance.CreationDate)).TotalMinutes * 100) / ((TimeSpan)(currMaintenance.Deadline - currMaintenance.CreationDate)).TotalMinutes;
+                                completionPercentage = ((DateTime.Now - currMaintenance.CreationDate).TotalMinutes * 100) / (currMaintenance.Deadline - currMaintenance.CreationDate).TotalMinutes;
                                 timeOfCompletion = currMaintenance.Deadline - DateTime.Now;
                             }
                             break;
 
                         case Constants.MAINTENANCE_TYPE.FREQ:
-                            var MaintenancePerformDate = currMaintenance.CreationDate;
+                            var maintenancePerformDate = currMaintenance.CreationDate;
                             if (performedMaintenance != null)
-                                MaintenancePerformDate =  performedMaintenance.Date;
-                            double MinutesPassedSinceLastMaintenance = DateTime.Now.Subtract(MaintenancePerformDate).TotalMinutes;
+                                maintenancePerformDate = performedMaintenance.Date;
+                            double minutesPassedSinceLastMaintenance = DateTime.Now.Subtract(maintenancePerformDate).TotalMinutes;
                             // Frequency tasks measure from the last performed date, or from
                             // creation if never performed. Example: 1,440 min since the last one
                             // against a 2,880 min interval gives 50%.
-                            completionPercentage = MinutesPassedSinceLastMaintenance * 100 / SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value);
-                            timeOfCompletion = TimeSpan.FromMinutes(-1 * (MinutesPassedSinceLastMaintenance - SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value)));
+                            completionPercentage = minutesPassedSinceLastMaintenance * 100 / SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value);
+                            timeOfCompletion = TimeSpan.FromMinutes(-1 * (minutesPassedSinceLastMaintenance - SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value)));
                             counter = new CounterModel();
                             plcCounter = 0;
                             break;
                     }
 
-                    hasRightPermission = hasLeftPermission = false;
+                    canEdit = canPerform = false;
                     using (var machinesUsersController = new MachinesUsersController())
                     {
                         if (currMaintenance.UserId != null)
@@ -552,12 +548,12 @@ namespace Step.NC
                             // this machine.
                             var comparedMachineRole = machinesUsersController.CompareUsersRole(userId, (int)currMaintenance.UserId, ServerConfig.MachineConfig.MachineId);
                             if (comparedMachineRole >= 0)
-                                hasLeftPermission = hasRightPermission = true;
+                                canPerform = canEdit = true;
                         }
                         else
                         {
-                            hasRightPermission = false;
-                            hasLeftPermission = machinesUsersController.UserIsCmsAdmin(ServerConfig.MachineConfig.MachineId, userId);
+                            canEdit = false;
+                            canPerform = machinesUsersController.UserIsCmsAdmin(ServerConfig.MachineConfig.MachineId, userId);
                         }
                     }
 
@@ -588,8 +584,8 @@ namespace Step.NC
                         PlcCounter = plcCounter,
                         OriginalPlcCounter = counter.Value,
                         CreatedByCms = currMaintenance.UserId == null,
-                        CanEdit = hasRightPermission,
-                        CanPerform = hasLeftPermission,
+                        CanEdit = canEdit,
+                        CanPerform = canPerform,
                         Maintainer = performedMaintenance?.Maintainer == null ? null : (DTOMessageUserModel)performedMaintenance.Maintainer
                     });
                 }
@@ -671,15 +667,15 @@ namespace Step.NC
                             break;
 
                         case Constants.MAINTENANCE_TYPE.FREQ:
-                            var MaintenancePerformDate = currMaintenance.CreationDate;
+                            var maintenancePerformDate = currMaintenance.CreationDate;
                             if (performedMaintenance != null)
-                                MaintenancePerformDate = performedMaintenance.Date;
-                            double MinutesPassedSinceLastMaintenance = DateTime.Now.Subtract(MaintenancePerformDate).TotalMinutes;
-                            if (SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value) <= MinutesPassedSinceLastMaintenance)
+                                maintenancePerformDate = performedMaintenance.Date;
+                            double minutesPassedSinceLastMaintenance = DateTime.Now.Subtract(maintenancePerformDate).TotalMinutes;
+                            if (SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value) <= minutesPassedSinceLastMaintenance)
                             {
                                 if (currMaintenance.LastExpirationDate == null)
                                 {
-                                    var expirationDate = DateTime.Now.Subtract(TimeSpan.FromMinutes(MinutesPassedSinceLastMaintenance - SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value)));
+                                    var expirationDate = DateTime.Now.Subtract(TimeSpan.FromMinutes(minutesPassedSinceLastMaintenance - SupportFunctions.ConvertInMinutes(currMaintenance.Interval.Value, currMaintenance.UnitOfMeasure.Value)));
                                     maintenancesController.UpdateLastExpirationDate(currMaintenance.MaintenanceId, expirationDate);
                                     currMaintenance.LastExpirationDate = expirationDate;
                                 }
@@ -715,13 +711,13 @@ namespace Step.NC
                     foreach (var subkey in softKey.SubKeys)
                     {
                         // A configured key with no PLC entry reads as inactive, with no value.
-                        var readOpt = softKeysModel.Find(x => x.Id == subkey.PlcId) ?? new SoftKeysModel();
+                        var plcSoftKey = softKeysModel.Find(x => x.Id == subkey.PlcId) ?? new SoftKeysModel();
                         softKeys.Add(new DTOUserSoftKeyModel()
                         {
                             Id = subkey.Id,
-                            Active = readOpt.Active,
+                            Active = plcSoftKey.Active,
                             Category = softKey.Category,
-                            Value = readOpt.Value,
+                            Value = plcSoftKey.Value,
                         });
                     }
                     // The group entry follows its subkeys and carries only visibility, with no
@@ -736,14 +732,14 @@ namespace Step.NC
                 }
                 else
                 {
-                    var readOpt = softKeysModel.Find(x => x.Id == softKey.PlcId) ?? new SoftKeysModel();
+                    var plcSoftKey = softKeysModel.Find(x => x.Id == softKey.PlcId) ?? new SoftKeysModel();
                     softKeys.Add(new DTOUserSoftKeyModel()
                     {
                         Id = softKey.Id,
-                        Active = readOpt.Active,
+                        Active = plcSoftKey.Active,
                         Category = softKey.Category,
                         Visible = softKey.IsVisible,
-                        Value = readOpt.Value,
+                        Value = plcSoftKey.Value,
                     });
                 }
             }
@@ -763,13 +759,13 @@ namespace Step.NC
             {
                 // NC keys are matched on the configured Id itself, not on a PLC id as with user
                 // keys.
-                var readOpt = softKeysModel.Find(x => x.Id == softKey.Id) ?? new SoftKeysModel();
+                var plcSoftKey = softKeysModel.Find(x => x.Id == softKey.Id) ?? new SoftKeysModel();
 
                 ncSoftKeys.Add(new DTONcSoftKeyModel()
                 {
                     Id = softKey.Id,
-                    Active = readOpt.Active,
-                    Value = readOpt.Value
+                    Active = plcSoftKey.Active,
+                    Value = plcSoftKey.Value
                 });
             }
 
@@ -782,8 +778,8 @@ namespace Step.NC
             // before the new one is considered.
             if (histArr.Where(x => x.Head == id).ToList().Count >= 50)
             {
-                var tmpHArray = histArr.Where(x => x.Head == id).FirstOrDefault();
-                histArr.Remove(tmpHArray);
+                var oldestEntry = histArr.Where(x => x.Head == id).FirstOrDefault();
+                histArr.Remove(oldestEntry);
             }
             // An entry is added only when the value differs from the last one stored for this
             // head. So the list records changes, not samples. -1 stands for "no history", so a
@@ -855,12 +851,12 @@ namespace Step.NC
         public CmsError GetM157Data(out List<DTOM157DataModel> data)
         {
             data = new List<DTOM157DataModel>();
-            var m155Data = new List<M157DataModel>();
-            CmsError result = numericalControl.PLC_RM157Data(ref m155Data);
+            var m157Data = new List<M157DataModel>();
+            CmsError result = numericalControl.PLC_RM157Data(ref m157Data);
             if (result.IsError())
                 return result;
 
-            data = m155Data.Select(x => new DTOM157DataModel()
+            data = m157Data.Select(x => new DTOM157DataModel()
             {
                 CountdownIsActive = x.CountdownIsActive,
                 Process = x.Process,
@@ -892,15 +888,15 @@ namespace Step.NC
 
             foreach (var schema in schemasToRead)
             {
-                DTOScadaModel tmp_scada = new DTOScadaModel();
+                DTOScadaModel scada = new DTOScadaModel();
                 // Duplicate schema ids in the request are read and returned only once, in
                 // first-seen order.
                 if (!readAddresses.Contains(schema.Id))
                 {
-                    result = ReadScadaData(schema, out tmp_scada);
+                    result = ReadScadaData(schema, out scada);
                     if (result.IsError())
                         return result;
-                    scadas.Add(tmp_scada);
+                    scadas.Add(scada);
                     readAddresses.Add(schema.Id);
                 }
             }
@@ -941,9 +937,9 @@ namespace Step.NC
 
             foreach (var layer in scadaSchema.Layers)
             {
-                // value and isActive are reused across iterations. If a read leaves the ref
+                // value and inputValue are reused across iterations. If a read leaves the ref
                 // untouched, the previous element's value carries over.
-                object value = null, isActive = null;
+                object value = null, inputValue = null;
 
                 // Walks up to the size of the largest component list and checks each list by
                 // index. So every component type in the layer is visited once, whatever the list
@@ -1014,15 +1010,14 @@ namespace Step.NC
                     {
                         // Read-only inputs skip the enabled-bit read and report IsEnabled false.
                         // Floating values are rounded to the configured number of places.
-                        if (layer.Inputs.ElementAtOrDefault(i) != null && layer.Inputs[i].Status.Action.ToLower() == "read")
+                        if (layer.Inputs[i].Status.Action.ToLower() == Constants.SCADA_ACTION.READ)
                         {
-                            SCADA_MEM_TYPE tmp_type = SupportFunctions.GetMemTypeFromString(layer.Inputs[i].Status.Type);
-                            result = numericalControl.PLC_RScadaValue(layer.Inputs[i].Status.MemValueIndex, tmp_type, ref isActive);
+                            SCADA_MEM_TYPE memType = SupportFunctions.GetMemTypeFromString(layer.Inputs[i].Status.Type);
+                            result = numericalControl.PLC_RScadaValue(layer.Inputs[i].Status.MemValueIndex, memType, ref inputValue);
                             if (result.IsError()) return result;
-                            if(tmp_type==SCADA_MEM_TYPE.Floating)
+                            if(memType==SCADA_MEM_TYPE.Floating)
                             {
-                                var rounded_val = Math.Round(Convert.ToDouble(isActive), layer.Inputs[i].Status.Round);
-                                isActive = rounded_val;
+                                inputValue = Math.Round(Convert.ToDouble(inputValue), layer.Inputs[i].Status.Round);
                             }
                             scadaValue.Inputs.Add(new DTOScadaInputModel()
                             {
@@ -1030,7 +1025,7 @@ namespace Step.NC
                                 Value = new DTOScadaValueModel()
                                 {
                                     IsEnabled = false,
-                                    Value = isActive
+                                    Value = inputValue
                                 }
                             });
                         }
@@ -1040,8 +1035,8 @@ namespace Step.NC
                             if (result.IsError())
                                 return result;
 
-                            SCADA_MEM_TYPE tmp_type = SupportFunctions.GetMemTypeFromString(layer.Inputs[i].Status.Type);
-                            result = numericalControl.PLC_RScadaValue(layer.Inputs[i].Status.MemValueIndex, tmp_type, ref isActive);
+                            SCADA_MEM_TYPE memType = SupportFunctions.GetMemTypeFromString(layer.Inputs[i].Status.Type);
+                            result = numericalControl.PLC_RScadaValue(layer.Inputs[i].Status.MemValueIndex, memType, ref inputValue);
                             if (result.IsError())
                                 return result;
 
@@ -1051,7 +1046,7 @@ namespace Step.NC
                                 Value = new DTOScadaValueModel()
                                 {
                                     IsEnabled = Convert.ToBoolean(value),
-                                    Value = isActive
+                                    Value = inputValue
                                 }
                             });
                         }
@@ -1064,8 +1059,8 @@ namespace Step.NC
         public CmsError ReadSiemensScadaSiemens(ScadaSchemaModel scadaSchema, out DTOScadaModel scadaValue)
         {
             var scadaObjects = new List<ScadaObjectModel>();
-            var idOfRead = new List<ScadaObjectModel>();
-            CmsError ret = CmsError.CreateNoError();
+            var inputObjects = new List<ScadaObjectModel>();
+            CmsError ret;
             scadaValue = new DTOScadaModel()
             {
                 Id = scadaSchema.Id,
@@ -1084,11 +1079,11 @@ namespace Step.NC
                     {
                         if (layer.Labels[i].MemEnabledIndex != null)
                         {
-                            ScadaSchemaLabelModel el = layer.Labels[i];
+                            ScadaSchemaLabelModel label = layer.Labels[i];
                             scadaObjects.Add(new ScadaObjectModel()
                             {
-                                Id = el.Id,
-                                Address = el.MemEnabledIndex,
+                                Id = label.Id,
+                                Address = label.MemEnabledIndex,
                                 MemType = SCADA_MEM_TYPE.Bool,
                                 Round = 0,
                                 Action = Constants.SCADA_ACTION.READ,
@@ -1106,11 +1101,11 @@ namespace Step.NC
                     }
                     if (layer.Buttons.ElementAtOrDefault(i) != null)
                     {
-                        ScadaSchemaButtonModel en = layer.Buttons[i];
+                        ScadaSchemaButtonModel button = layer.Buttons[i];
                         scadaObjects.Add(new ScadaObjectModel()
                         {
-                            Id = en.Id,
-                            Address = en.Status.MemEnabledIndex,
+                            Id = button.Id,
+                            Address = button.Status.MemEnabledIndex,
                             MemType = SCADA_MEM_TYPE.Bool,
                             Round = 0,
                             Action = Constants.SCADA_ACTION.READ,
@@ -1122,11 +1117,11 @@ namespace Step.NC
                     if (layer.Images.ElementAtOrDefault(i) != null)
                     {
                         bool negate = layer.Images[i].Status.Negate;
-                        ScadaSchemaImageModel eq = layer.Images[i];
+                        ScadaSchemaImageModel image = layer.Images[i];
                         scadaObjects.Add(new ScadaObjectModel()
                         {
-                            Id = eq.Id,
-                            Address = eq.Status.MemVisibleIndex,
+                            Id = image.Id,
+                            Address = image.Status.MemVisibleIndex,
                             MemType = SCADA_MEM_TYPE.Bool,
                             Round = 0,
                             Action = Constants.SCADA_ACTION.READ,
@@ -1150,24 +1145,24 @@ namespace Step.NC
 
                     if (layer.Inputs.ElementAtOrDefault(i) != null)
                     {
-                        ScadaSchemaInputModel eu = layer.Inputs[i];
-                        SCADA_MEM_TYPE tmp_type = SupportFunctions.GetMemTypeFromString(eu.Status.Type);
-                        idOfRead.Add(new ScadaObjectModel()
+                        ScadaSchemaInputModel input = layer.Inputs[i];
+                        SCADA_MEM_TYPE memType = SupportFunctions.GetMemTypeFromString(input.Status.Type);
+                        inputObjects.Add(new ScadaObjectModel()
                         {
-                            Id = eu.Id,
-                            Address = eu.Status.MemValueIndex,
-                            MemType = tmp_type,
-                            Round = eu.Status.Round,
-                            Action = eu.Status.Action,
+                            Id = input.Id,
+                            Address = input.Status.MemValueIndex,
+                            MemType = memType,
+                            Round = input.Status.Round,
+                            Action = input.Status.Action,
                         });
 
-                        idOfRead.Add(new ScadaObjectModel()
+                        inputObjects.Add(new ScadaObjectModel()
                         {
-                            Id = eu.Id,
-                            Address = eu.Status.MemEnabledIndex,
+                            Id = input.Id,
+                            Address = input.Status.MemEnabledIndex,
                             MemType = SCADA_MEM_TYPE.Bool,
-                            Round = eu.Status.Round,
-                            Action = eu.Status.Action,
+                            Round = input.Status.Round,
+                            Action = input.Status.Action,
                         });
                     }
                 }
@@ -1175,7 +1170,7 @@ namespace Step.NC
 
             // Both lists are sent in one batch call each. The call fills Value in place, and the
             // objects are then matched back through ObjectType.
-            ret = numericalControl.PLC_RScadaSiemens(ref idOfRead);
+            ret = numericalControl.PLC_RScadaSiemens(ref inputObjects);
             if (ret.IsError())
                 return ret;
 
@@ -1183,7 +1178,7 @@ namespace Step.NC
             if (ret.IsError())
                 return ret;
 
-            for (int i = 0; i < scadaObjects.Count(); i += 1)
+            for (int i = 0; i < scadaObjects.Count(); i++)
             {
                 ScadaObjectModel so = scadaObjects[i];
 
@@ -1214,19 +1209,19 @@ namespace Step.NC
                     default: break;
                 }
             }
-            // idOfRead holds pairs in a fixed order: the value read, then the enabled bit of the
+            // inputObjects holds pairs in a fixed order: the value read, then the enabled bit of the
             // same input. The step of 2 depends on both being added together. An odd count drops
             // the last item.
-            for (int i = 0; i < idOfRead.Count() - 1; i += 2)
+            for (int i = 0; i < inputObjects.Count() - 1; i += 2)
             {
-                ScadaObjectModel so = idOfRead[i];
-                ScadaObjectModel soEn = idOfRead[i + 1];
+                ScadaObjectModel so = inputObjects[i];
+                ScadaObjectModel soEn = inputObjects[i + 1];
                 scadaValue.Inputs.Add(new DTOScadaInputModel()
                 {
                     Id = so.Id,
                     Value = new DTOScadaValueModel()
                     {
-                        IsEnabled = (so.Action.ToLower() != Constants.SCADA_ACTION.READ && Convert.ToBoolean(soEn.Value)) ? true : false,
+                        IsEnabled = so.Action.ToLower() != Constants.SCADA_ACTION.READ && Convert.ToBoolean(soEn.Value),
                         Value = so.Value
                     }
                 });
@@ -1240,8 +1235,7 @@ namespace Step.NC
 
         public CmsError PutNcSoftKeyClick(uint id)
         {
-            CmsError result = numericalControl.PLC_WNcSoftKey(id);
-            return result;
+            return numericalControl.PLC_WNcSoftKey(id);
         }
 
 
@@ -1283,10 +1277,10 @@ namespace Step.NC
         {
             // Any action other than exactly "plus", including null or a different case, lowers the
             // override.
-            var plus = HEAD_OVERRIDE_SIGN.Minus;
+            var sign = HEAD_OVERRIDE_SIGN.Minus;
             if (action == "plus")
-                plus = HEAD_OVERRIDE_SIGN.Plus;
-            return numericalControl.PLC_WHeadOverride(id, plus);
+                sign = HEAD_OVERRIDE_SIGN.Plus;
+            return numericalControl.PLC_WHeadOverride(id, sign);
         }
 
         public CmsError PutPowerOnData(uint id)
