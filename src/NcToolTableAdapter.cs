@@ -8,6 +8,7 @@ using Step.Model.DTOModels.ToolModels;
 using Step.Utils;
 using System;
 using System.Collections.Generic;
+using System.Data.Entity;
 using System.Linq;
 
 namespace Step.NC
@@ -103,7 +104,7 @@ namespace Step.NC
 			dtoTool = new DTONcToolModel();
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				DbNcToolModel DbTool = toolsManager.AddTool(tool, toolId);
+				DbNcToolModel dbTool = toolsManager.AddTool(tool, toolId);
 
 				// With the offset option off, offset slot 1 is tied to the tool id.
 				// UpdateToolOffsetId opens its own context and transaction, so the new tool row is
@@ -111,13 +112,13 @@ namespace Step.NC
 				if (!ServerConfig.ToolManagerConfig.OffsetOpt)
 				{ 
 					// The offsetId should be == toolId if the offset option is not set, otherwise it should be specified in the tool
-					CmsError err = UpdateToolOffsetId(DbTool.ToolId, 1, DbTool.ToolId, out DTONcToolModel dtoOut);
+					CmsError err = UpdateToolOffsetId(dbTool.ToolId, 1, dbTool.ToolId, out DTONcToolModel dtoOut);
 					if (err.IsError())
 						return err;
-					DbTool.OffsetId1 = DbTool.ToolId;
+					dbTool.OffsetId1 = dbTool.ToolId;
 				}
 				// An error from reading offsets is returned, with the tool already stored.
-				return GetToolOffsets(DbTool, ref dtoTool); // This returns the same tool as DbTool plus 0,1 or more offsets.
+				return GetToolOffsets(dbTool, ref dtoTool); // This returns the same tool as dbTool plus 0,1 or more offsets.
 			}
 		}
 		/// <summary>
@@ -130,11 +131,11 @@ namespace Step.NC
 		public CmsError UpdateTool(int toolId, DTONewNcToolModel newTool, out DTONcToolModel toolWithOffsets, DTONewNcToolWithFamilyModel dtoToolWithFamily)
 		{
 			toolWithOffsets = new DTONcToolModel();
-			CmsError err = DataStructures.NO_ERROR;
+			CmsError err;
 
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{
 					if (!ServerConfig.ToolManagerConfig.FamilyOpt)
 					{
@@ -230,7 +231,7 @@ namespace Step.NC
 			toolWithOffsets = new DTONcToolModel();
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{ 
 					DbNcToolModel dbTool = toolsManager.UpdateToolOffset(toolId, positionId, offsetId);
 
@@ -274,7 +275,7 @@ namespace Step.NC
 		{
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{
 					// 1. Delete the family if the family option is activated and it is no longer used
 					if (!ServerConfig.ToolManagerConfig.FamilyOpt)
@@ -284,7 +285,7 @@ namespace Step.NC
 						var familyToDelete = toolsManager.FindFamily((int)tool.FamilyId);
 						if (familyToDelete != null && familyToDelete.Tools.Count() == 1)
 						{ //If its the last tool on the family delete it
-							toolsManager.DeleteFamily((int)familyToDelete.FamilyId);
+							toolsManager.DeleteFamily(familyToDelete.FamilyId);
 						}
 					}
 
@@ -295,13 +296,13 @@ namespace Step.NC
 					if (!ServerConfig.ToolManagerConfig.ShankOpt && tool.ShankId != null)
 					{
 						shank = toolsManager.FindShankWithTools((int)tool.ShankId);
-						toolsManager.DeleteNcShank((int)shank.ShankId);
+						toolsManager.DeleteNcShank(shank.ShankId);
 					}
 
 					// 3. Delete the tool itself
 					// If there are no shanks then the tool points to 0 in the shank, this means that the same tool can be inserted
 					// on several shanks, because different shanks can point to the same tool
-					toolsManager.DeleteTool((int)tool.ToolId);
+					toolsManager.DeleteTool(tool.ToolId);
 
 					bool ncStartIsActive = false;
 					CmsError err = DataStructures.NO_ERROR;
@@ -347,7 +348,7 @@ namespace Step.NC
 			shank = new DTONcShankModel();
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{
 					bool ncStartIsActive = false;
 					CmsError err = DataStructures.NO_ERROR;
@@ -384,7 +385,7 @@ namespace Step.NC
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
 				CmsError err = DataStructures.NO_ERROR;
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{
 					DbNcShankModel shank = toolsManager.DeleteNcShank(shankId);
 
@@ -438,7 +439,7 @@ namespace Step.NC
 			newFamily = new DTONcFamilyModel();
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{
 					// Family edits always lock and write to the controller, whatever the magazines
 					// hold.
@@ -469,7 +470,7 @@ namespace Step.NC
 		{
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{
 					// 1. Lock tools data+
 					CmsError err = numericalControl.TOOLS_WStartEditData();
@@ -486,7 +487,7 @@ namespace Step.NC
 						foreach (DbNcShankModel shank in shanks)
 						{
 							if (shank != null)
-								toolsManager.DeleteNcShank((int)shank.ShankId);
+								toolsManager.DeleteNcShank(shank.ShankId);
 						}
 					}
 					toolsManager.DeleteFamily(famId);
@@ -523,7 +524,7 @@ namespace Step.NC
 			magPos = new DTONcMagazinePositionModel();
 			using (NcToolManagerController toolsManager = new NcToolManagerController())
 			{
-				using (System.Data.Entity.DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
+				using (DbContextTransaction transaction = toolsManager.dbCtx.Database.BeginTransaction())
 				{
 					//We first start data because when we stop data we pass stop editing and send data order
 					CmsError error = StartEditData();
@@ -535,8 +536,8 @@ namespace Step.NC
 
 					magPos = (DTONcMagazinePositionModel)toolsManager.UpdatePosition(dbPos, dtoPos);
 					// All magazine positions are sent, not only the one that changed.
-					List<NcMagazinePositionModel> magPos2 = toolsManager.FindMagazinesPositions().Select(x => (NcMagazinePositionModel)x).ToList();
-					error = numericalControl.TOOLS_WUpdateMagazinePositions(magPos2);
+					List<NcMagazinePositionModel> positions = toolsManager.FindMagazinesPositions().Select(x => (NcMagazinePositionModel)x).ToList();
+					error = numericalControl.TOOLS_WUpdateMagazinePositions(positions);
 
 					ManageErrorAndTransaction(error, transaction, true);
 					return error;
@@ -551,7 +552,7 @@ namespace Step.NC
 		/// <param name="cmsError">Error produced at the end of an operation</param>
 		/// <param name="ncStartIsActive">Boolean indicating if the nc start was used to modify data, case it is the data must be restored to not
 		/// affect the correct functioning of Nc</param>
-		private void ManageErrorAndTransaction(CmsError cmsError, System.Data.Entity.DbContextTransaction dbContextTransaction, bool ncStartIsActive)
+		private void ManageErrorAndTransaction(CmsError cmsError, DbContextTransaction dbContextTransaction, bool ncStartIsActive)
 		{
 			// The database is rolled back before the controller backup is restored. The controller
 			// is touched only when the lock was taken, so the two sides end in the same state.
@@ -633,11 +634,11 @@ namespace Step.NC
 							Tools = tools.Select(x => (DbNcToolModel)x).ToList(),
 							Families = families.Select(x =>
 							{
-								DbNcFamilyModel t = (DbNcFamilyModel)x;
+								DbNcFamilyModel family = (DbNcFamilyModel)x;
 								// Imported families get the name "Fam" plus their id, for example
 								// "Fam7".
-								t.Name = "Fam" + t.FamilyId.ToString();
-								return t;
+								family.Name = "Fam" + family.FamilyId.ToString();
+								return family;
 							}).ToList(),
 							Shanks = shanks.Select(x => (DbNcShankModel)x).ToList()
 						};
@@ -647,7 +648,7 @@ namespace Step.NC
 
 
 				List<DTONcToolModel> storedTools = toolsManager.GetTools();
-				Boolean problemExists = false;
+				bool problemExists = false;
 				// Each stored tool must follow the id rules of the options that are off, for
 				// example a shank id equal to the tool id when the shank option is off. Any tool
 				// that breaks them stops the setup with OPTION_NOT_CONSISTENT_ERROR.
@@ -657,12 +658,12 @@ namespace Step.NC
 						{
 							if (!ServerConfig.ToolManagerConfig.ShankOpt)
 							{
-								if ((int?)x.ShankId != x.Id)
+								if (x.ShankId != x.Id)
 									return true;
 							}
 							if (!ServerConfig.ToolManagerConfig.OffsetOpt)
 							{
-								if ((int?)x.OffsetId1 != x.Id || (x.OffsetId2 != null && x.OffsetId3 != null))
+								if (x.OffsetId1 != x.Id || (x.OffsetId2 != null && x.OffsetId3 != null))
 									return true;
 							}
 							return false;
@@ -868,7 +869,7 @@ namespace Step.NC
 					return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;
 
 				//Compute size to rotate on a carrousel
-				toolsManager.GetShankMaxSpaceOccupied((int)shankToBeLoaded.ShankId, out int l, out int r);
+				toolsManager.GetShankMaxSpaceOccupied(shankToBeLoaded.ShankId, out int leftSize, out int rightSize);
 
 				foreach (DbNcToolModel tool in tools)
 				{
@@ -900,10 +901,10 @@ namespace Step.NC
 							if (!(mag.Type == DataStructures.NC_MAGAZINE_TYPE.STRAIGHT && tool.Shank.PositionId == 1))
 							{
 								// Example: neighbour at 5 with LeftSize 2 reaches down to 4.0; a
-								// new shank at 3 with r 3 reaches up to 4.5, so 4.0 < 4.5 and the
+								// new shank at 3 with rightSize 3 reaches up to 4.5, so 4.0 < 4.5 and the
 								// position is refused.
 								double check = min - (tool.Family?.LeftSize ?? 0) / 2.0;  //Far extreme
-								double place = positionId + r / 2.0; // My near extreme
+								double place = positionId + rightSize / 2.0; // My near extreme
 								if (check < place)
 								{
 									return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;
@@ -920,10 +921,10 @@ namespace Step.NC
 							if (!(mag.Type == DataStructures.NC_MAGAZINE_TYPE.STRAIGHT && tool.Shank.PositionId == mag.MaxPositions))
 							{
 								// Example: neighbour at 3 with RightSize 2 reaches up to 4.0; a
-								// new shank at 5 with l 1 reaches down to 4.5, so 4.0 < 4.5 and it
+								// new shank at 5 with leftSize 1 reaches down to 4.5, so 4.0 < 4.5 and it
 								// fits.
 								double check = max + (tool.Family?.RightSize ?? 0) / 2.0;  //Far extreme
-								double place = positionId - l / 2.0; // My near extreme
+								double place = positionId - leftSize / 2.0; // My near extreme
 								if (check > place)
 								{
 									return DataStructures.MAGAZINE_POSITION_OCCUPIED_ERROR;
