@@ -33,7 +33,7 @@ namespace Step.NC
             if (fileParts.Length > 0)
             {
                 string fileNameText = fileParts.Last();
-                if (!string.IsNullOrWhiteSpace(fileParts.Last()))
+                if (!string.IsNullOrWhiteSpace(fileNameText))
                 {
                     fileInfo.PreviewBase64 = SupportFunctions.GetImageBase64String("C:\\CMS\\Active\\TMP\\pp_img\\", fileNameText);
                 }
@@ -65,12 +65,11 @@ namespace Step.NC
             if (err.IsError()) return err;
             if (pType == PROGRAM_TYPE_ENUM.JOB)
             {
-                string path1 = "C:\\CMS\\Active\\TMP\\pp\\job\\\\" + (processId) + "\\";
                 // Get Extracted active job metadata
                 DTOJobModel jobModel = SupportFunctions.ReadExtractedJobMetadata(processId);
                 if (jobModel == null) return Constants.FILE_NOT_FOUND_ERROR;
-                string im = jobModel.Metadata.Generics.Images.Count() > 0 ? jobModel.Metadata.Generics.Images[0].Base64: "";
-                fileInfo = new DTOActiveImageAndNameDataModel { Image = im, Name = Path.GetFileName(path) };
+                string image = jobModel.Metadata.Generics.Images.Count() > 0 ? jobModel.Metadata.Generics.Images[0].Base64: "";
+                fileInfo = new DTOActiveImageAndNameDataModel { Image = image, Name = Path.GetFileName(path) };
                 return Constants.NO_ERROR;
             }
             else
@@ -90,7 +89,7 @@ namespace Step.NC
         public CmsError LocalPartProgramFileInfo(string path, out InfoFile fileInfo)
         {
             FileInfo f = new FileInfo(path);
-            using StreamReader strm = new StreamReader(path);
+            using StreamReader reader = new StreamReader(path);
             int lineCnt = 0;
             string line = "";
             fileInfo = new InfoFile
@@ -101,12 +100,11 @@ namespace Step.NC
                 AbsolutePath = path,
             };
             fileInfo.Content = new List<string>();
-            while ((line = strm.ReadLine()) != null && lineCnt < 10)
+            while ((line = reader.ReadLine()) != null && lineCnt < 10)
             {
                 fileInfo.Content.Add(line);
                 lineCnt++;
             }
-            strm.Close();
 
             // Preview
             foreach (string validImage in Constants.VALID_IMAGE_EXTENSIONS)
@@ -204,7 +202,7 @@ namespace Step.NC
             else
             {
                 // Unpack the job and upload it from the process's job directory
-                DTOJobModel jobModel = SupportFunctions.UnpackJobAndReadMetadata(localPath+fileName, processId);
+                SupportFunctions.UnpackJobAndReadMetadata(localPath+fileName, processId);
                 return numericalControl.FILES_WUploadJobFilesAndActivate(processId, "C:\\CMS\\Active\\TMP\\pp\\job\\\\" + processId + "\\",
                     "main.cnc");
             }
@@ -270,8 +268,7 @@ namespace Step.NC
                                         .AbsolutePath)
                                 ) {
                                     // Run job
-                                    DTOJobModel jobModel =
-                                        SupportFunctions.UnpackJobAndReadMetadata(
+                                    SupportFunctions.UnpackJobAndReadMetadata(
                                             QueueController.PartProgramQueue[queue.ProcessId][
                                                 QueueController.QueueRunningIndexes[queue.ProcessId]].AbsolutePath,
                                             queue.ProcessId);
@@ -312,7 +309,6 @@ namespace Step.NC
             ushort processId = 0;
             CmsError errTmp = numericalControl.PROC_RSelectedProcess(ref processId);
             if (errTmp.IsError()) return errTmp;
-            queueList = new List<DTOQueueModel>();
             if (QueueController.PartProgramQueue.ContainsKey(processId)) queueList = QueueController.PartProgramQueue[processId];
             return Constants.NO_ERROR;
         }
