@@ -1,4 +1,7 @@
 using CMS_CORE_Library.Models;
+using Step.Config;
+using Step.Model.ConfigModels;
+using Step.Model.DTOModels.ToolModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,9 +22,9 @@ namespace Step.NC
         /// </summary>
         /// <param name="config"></param>
         /// <returns></returns>
-        public CmsError GetToolTableConfiguration(out Step.Model.ConfigModels.ToolTableConfigurationModel config)
+        public CmsError GetToolTableConfiguration(out ToolTableConfigurationModel config)
         {
-            config = new Step.Model.ConfigModels.ToolTableConfigurationModel();
+            config = new ToolTableConfigurationModel();
 
             try
             {
@@ -32,9 +35,9 @@ namespace Step.NC
 
                 // The model built from the vendor data replaces the empty one assigned at entry.
                 // Every early return before this point hands back that empty model.
-                config = new Step.Model.ConfigModels.ToolTableConfigurationModel(vendorConfig);
+                config = new ToolTableConfigurationModel(vendorConfig);
 
-                foreach (Step.Model.ConfigModels.MagazineNamesModel magConfig in Step.Config.ServerConfig.ToolManagerConfig.MagazineNames)
+                foreach (MagazineNamesModel magConfig in ServerConfig.ToolManagerConfig.MagazineNames)
                 {
                     // Only magazines the control reports are updated; config entries whose
                     // MagazineId matches no reported magazine are ignored. With duplicate Ids in
@@ -45,17 +48,17 @@ namespace Step.NC
 
                 // The string comparison is exact and case-sensitive, so any value other than
                 // "RADIUS", including "radius", selects the non-radius metric.
-                config.RadiusMetricType = Step.Config.ServerConfig.ToolManagerConfig.ToolMetricType == "RADIUS";
+                config.RadiusMetricType = ServerConfig.ToolManagerConfig.ToolMetricType == "RADIUS";
                 // Ends up equal to SelfAdaptivePathOpt: set true, then cleared when the option is
                 // off.
                 config.SelfAdaptivePathOptionActive = true;
-                if (!Step.Config.ServerConfig.ToolManagerConfig.SelfAdaptivePathOpt) { config.SelfAdaptivePathOptionActive = false; }
+                if (!ServerConfig.ToolManagerConfig.SelfAdaptivePathOpt) { config.SelfAdaptivePathOptionActive = false; }
 
 
                 // Every vendor other than SIEMENS and DEMO takes this branch. Any unknown vendor
                 // string is therefore handled like OSAI here, but it gets no offset custom fields
                 // further down, because that block checks for "OSAI" by name.
-                if (Step.Config.ServerConfig.NcConfig.NcVendor != "SIEMENS" && Step.Config.ServerConfig.NcConfig.NcVendor != "DEMO") //OSAI
+                if (ServerConfig.NcConfig.NcVendor != "SIEMENS" && ServerConfig.NcConfig.NcVendor != "DEMO") //OSAI
                 {
 
                     config.FamilyOptionActive = true;
@@ -66,7 +69,7 @@ namespace Step.NC
 
                     List<string> categories = new List<string>();
 
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.ShankOpt)
+                    if (!ServerConfig.ToolManagerConfig.ShankOpt)
                     {
                         config.MultitoolOptionActive = false;
 
@@ -75,7 +78,7 @@ namespace Step.NC
                         config.ToolsConfiguration = config.ToolsConfiguration.Where(x => x.Name != "shankId").ToList();
                     }
 
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.FamilyOpt)
+                    if (!ServerConfig.ToolManagerConfig.FamilyOpt)
                     {
                         config.FamilyOptionActive = false;
 
@@ -88,7 +91,7 @@ namespace Step.NC
                         config.ToolsConfiguration = config.FamiliesConfiguration.FamilyConfiguration.Concat(config.ToolsConfiguration).ToList();
                     }
 
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.OffsetOpt) config.OffsetOptionActive = false;
+                    if (!ServerConfig.ToolManagerConfig.OffsetOpt) config.OffsetOptionActive = false;
 
                     // "offset" is always added, whatever OffsetOpt says, so offset fields are
                     // removed from every table on this branch and OffsetOpt only sets the
@@ -96,22 +99,22 @@ namespace Step.NC
                     categories.Add("offset");
 
                     //rimuovo le opzioni non attive nel config.tool.json 
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.TcpOpt) categories.Add("tcp");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.CoolingOpt) categories.Add("cooling");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.DynamicCompensationOpt) categories.Add("dynamicCompensation");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.GammaOpt) categories.Add("gamma");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.LifeOpt)
+                    if (!ServerConfig.ToolManagerConfig.TcpOpt) categories.Add("tcp");
+                    if (!ServerConfig.ToolManagerConfig.CoolingOpt) categories.Add("cooling");
+                    if (!ServerConfig.ToolManagerConfig.DynamicCompensationOpt) categories.Add("dynamicCompensation");
+                    if (!ServerConfig.ToolManagerConfig.GammaOpt) categories.Add("gamma");
+                    if (!ServerConfig.ToolManagerConfig.LifeOpt)
                     {
                         categories.Add("life");
                         config.LifeOption = false;
                     }
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.MagPosTypeOpt) categories.Add("magPos");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.MultidimensionalShankOpt) categories.Add("shankOpt");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.SelfAdaptivePathOpt) categories.Add("selfAdaptive");
+                    if (!ServerConfig.ToolManagerConfig.MagPosTypeOpt) categories.Add("magPos");
+                    if (!ServerConfig.ToolManagerConfig.MultidimensionalShankOpt) categories.Add("shankOpt");
+                    if (!ServerConfig.ToolManagerConfig.SelfAdaptivePathOpt) categories.Add("selfAdaptive");
 
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.BallufOpt) categories.Add("balluf");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.ReviveOpt) categories.Add("revive");
-                    if (!Step.Config.ServerConfig.ToolManagerConfig.IntegrityCheckOpt) categories.Add("integrityCheck");
+                    if (!ServerConfig.ToolManagerConfig.BallufOpt) categories.Add("balluf");
+                    if (!ServerConfig.ToolManagerConfig.ReviveOpt) categories.Add("revive");
+                    if (!ServerConfig.ToolManagerConfig.IntegrityCheckOpt) categories.Add("integrityCheck");
 
 
 
@@ -148,7 +151,7 @@ namespace Step.NC
                         .Where(x => x.Name == "type").FirstOrDefault().SelectValues = toolList;
 
                 }
-                else if (Step.Config.ServerConfig.NcConfig.NcVendor == "SIEMENS")
+                else if (ServerConfig.NcConfig.NcVendor == "SIEMENS")
                 {
                     config.ToolsConfiguration
                         .Where(x => x.Name == "toolTypeCode").FirstOrDefault().SelectValues = GetToolTypeList();
@@ -157,17 +160,17 @@ namespace Step.NC
 
                 // This initial instance is used only when no offset custom fields are configured;
                 // the loop replaces it for each entry.
-                Step.Model.ConfigModels.CustomFieldConfiguration customFieldConfig = new Step.Model.ConfigModels.CustomFieldConfiguration();
+                CustomFieldConfiguration customFieldConfig = new CustomFieldConfiguration();
 
-                if (Step.Config.ServerConfig.NcConfig.NcVendor == "OSAI" || Step.Config.ServerConfig.NcConfig.NcVendor == "DEMO")
+                if (ServerConfig.NcConfig.NcVendor == "OSAI" || ServerConfig.NcConfig.NcVendor == "DEMO")
                 {
                     // Rebuilt from the server config on each call, so entries from the vendor
                     // model are discarded. Duplicate Ids in OffsetCustomFields make Dictionary.Add
                     // throw ArgumentException, which the catch below does not handle.
-                    config.EdgesConfiguration.OffsetCustomFields = new Dictionary<int, Step.Model.ConfigModels.CustomFieldConfiguration>();
-                    foreach (Step.Model.ConfigModels.OffsetCustomFieldConfigModel offsetCustomFieldConfig in Step.Config.ServerConfig.ToolManagerConfig.OffsetCustomFields)
+                    config.EdgesConfiguration.OffsetCustomFields = new Dictionary<int, CustomFieldConfiguration>();
+                    foreach (OffsetCustomFieldConfigModel offsetCustomFieldConfig in ServerConfig.ToolManagerConfig.OffsetCustomFields)
                     {
-                        customFieldConfig = new Step.Model.ConfigModels.CustomFieldConfiguration();
+                        customFieldConfig = new CustomFieldConfiguration();
                         customFieldConfig.plcId = offsetCustomFieldConfig.PlcId;
                         customFieldConfig.type = offsetCustomFieldConfig.Type;
                         config.EdgesConfiguration.OffsetCustomFields.Add(offsetCustomFieldConfig.Id, customFieldConfig);
@@ -191,7 +194,7 @@ namespace Step.NC
         /// </summary>
         private Dictionary<int, string> GetToolTypeList()
         {
-            return Step.Config.ServerConfig.ToolManagerConfig.ToolTypes.Where(x => !x.Disabled)
+            return ServerConfig.ToolManagerConfig.ToolTypes.Where(x => !x.Disabled)
                     .ToDictionary(x => x.Id, x => x.Id.ToString());
 
         }
@@ -222,16 +225,16 @@ namespace Step.NC
             magazinesPositions = new List<PositionModel>();
             return numericalControl.TOOLS_RMagazinePositions(ref magazinesPositions);
         }
-        public CmsError GetMagazineStatus(out Step.Model.DTOModels.ToolModels.DTOMagazineActionModel magazineStatus)
+        public CmsError GetMagazineStatus(out DTOMagazineActionModel magazineStatus)
         {
-            magazineStatus = new Step.Model.DTOModels.ToolModels.DTOMagazineActionModel();
+            magazineStatus = new DTOMagazineActionModel();
 
             MagazineActionModel magStatus = new MagazineActionModel();
             CmsError err = numericalControl.TOOLS_RMagazineAction(ref magStatus);
             if (err.IsError()) return err;
             // Relies on a conversion operator defined between the two types. Without one, this
             // cast fails to compile.
-            magazineStatus = (Step.Model.DTOModels.ToolModels.DTOMagazineActionModel)magStatus;
+            magazineStatus = (DTOMagazineActionModel)magStatus;
             return err;
         }
         #endregion
@@ -317,7 +320,7 @@ namespace Step.NC
             // The output list is created before the call, so callers receive an empty list rather
             // than null, even when the read fails. The same holds for the other readers in this
             // class.
-            magazinePos = new List<MountedToolModel>() { };
+            magazinePos = new List<MountedToolModel>();
             return numericalControl.TOOLS_RMountedTools(magazineId, ref magazinePos);
         }
 
@@ -335,7 +338,7 @@ namespace Step.NC
         {
             // The control fills mounted through the ref; on failure the caller still gets this
             // empty instance.
-            mounted = new MountedToolModel() { };
+            mounted = new MountedToolModel();
 
             return numericalControl.TOOLS_WLoadToolInMagazine(magazineId, newMag, ref mounted);
         }

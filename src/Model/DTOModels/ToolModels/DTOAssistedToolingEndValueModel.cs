@@ -1,3 +1,5 @@
+using CMS_CORE_Library;
+
 namespace Step.Model.DTOModels.ToolModels
 {
     // The PLC's assisted-tooling data (a tool loaded into or unloaded from a magazine position).
@@ -15,7 +17,7 @@ namespace Step.Model.DTOModels.ToolModels
         {
         }
 
-        public DTOAssistedToolingEndValueModel(CMS_CORE_Library.DataStructures.AssistedToolingModel data)
+        public DTOAssistedToolingEndValueModel(DataStructures.AssistedToolingModel data)
         {
             ToolId = data.ToolId;
             FamilyId = data.FamilyId;

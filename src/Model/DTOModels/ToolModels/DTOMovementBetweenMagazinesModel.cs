@@ -1,3 +1,5 @@
+using CMS_CORE_Library;
+
 namespace Step.Model.DTOModels.ToolModels
 {
     public class DTOMovementBetweenMagazinesModel
@@ -12,7 +14,7 @@ namespace Step.Model.DTOModels.ToolModels
         {
         }
 
-        public DTOMovementBetweenMagazinesModel(CMS_CORE_Library.DataStructures.MovementBetweenMagazinesModel data)
+        public DTOMovementBetweenMagazinesModel(DataStructures.MovementBetweenMagazinesModel data)
         {
             ToolId = data.ToolId;
             SourceMagazineId = data.SourceMagazineId;
