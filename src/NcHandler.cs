@@ -302,7 +302,7 @@ namespace Step.NC
             {
                 // Restore is enabled only for PLC alarms whose PlcId appears in the initial alarms
                 // config, and it defaults to false.
-                Step.Model.ConfigModels.AlarmsConfigModel initialSettings = ServerConfig.InitialAlarmsConfig.Where(x => x.PlcId == plcAlarm.Id).FirstOrDefault();
+                AlarmsConfigModel initialSettings = ServerConfig.InitialAlarmsConfig.Where(x => x.PlcId == plcAlarm.Id).FirstOrDefault();
                 if (initialSettings == null)
                 {
                     restoreIsEnabled = false
@@ -764,7 +764,7 @@ namespace Step.NC
                 return error;
             }
 
-            foreach (Step.Model.ConfigModels.UserSoftKeyConfigModel softKey in ServerConfig.SoftKeysConfig)
+            foreach (UserSoftKeyConfigModel softKey in ServerConfig.SoftKeysConfig)
             {
                 // A group yields one entry per sub key with the PLC state, then one entry for the
                 // group itself carrying only visibility.
