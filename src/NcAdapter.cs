@@ -7,9 +7,7 @@ using CMS_CORE_Library.Osai;
 using CMS_CORE_Library.Siemens;
 using Step.Config;
 using Step.Database.Controllers;
-using Step.Model;
 using Step.Model.ConfigModels;
-using Step.Model.DatabaseModels;
 using Step.Model.DTOModels;
 using Step.Model.DTOModels.AlarmModels;
 using Step.Model.DTOModels.MaintenanceModels;
@@ -17,7 +15,6 @@ using Step.Model.DTOModels.Scada;
 using Step.Utils;
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
 using System.Globalization;
 using System.Linq;
 

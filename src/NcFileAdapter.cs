@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Step.Model;
 using CMS_CORE_Library.Models;
 using CMS_CORE_Library.Models.DataStructures;
 using Step.Database.Controllers;

@@ -2,7 +2,6 @@ using CMS_CORE_Library;
 using CMS_CORE_Library.Models;
 using Step.Config;
 using Step.Database.Controllers;
-using Step.Model.ConfigModels;
 using Step.Model.DatabaseModels;
 using Step.Model.DTOModels.ToolModels;
 using Step.Utils;

@@ -2,7 +2,6 @@ using CMS_CORE_Library.Models;
 using Step.Config;
 using Step.Model.ConfigModels;
 using Step.Model.DTOModels.ToolModels;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -5,7 +5,6 @@ using CMS_CORE_Library.Models.DataStructures;
 using CMS_CORE_Library.Osai;
 using CMS_CORE_Library.Siemens;
 using Step.Config;
-using Step.Database;
 using Step.Model.DatabaseModels;
 using Step.Model.DTOModels.MaintenanceModels;
 using Step.NC;
